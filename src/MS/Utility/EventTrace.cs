@@ -46,6 +46,16 @@ namespace MS.Utility
             verbose = 0x5
         };
 
+        /// <summary>
+        /// Event types passed to TraceProvider.TraceEvent with a group's Guid.
+        /// </summary>
+        public enum Event : byte
+        {
+            Reserved0 = 0,
+            Reserved1 = 1,
+            Reserved2 = 2,
+        };
+
 
         /// <summary>
         /// True only if the provider exists and is enabled, the flag shares at least one bit with

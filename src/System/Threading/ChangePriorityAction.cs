@@ -1,3 +1,5 @@
+using System.Windows.Threading;
+
 namespace System.Threading
 {
     internal class ChangePriorityAction

@@ -18,6 +18,7 @@ using System.Security;
 using System.Security.Permissions;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using MS.Utility;
 using MS.Win32;
 

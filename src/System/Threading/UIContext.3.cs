@@ -15,6 +15,7 @@ using System.Security;
 using System.Security.Permissions;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using MS.Utility;
 using MS.Win32;
 
@@ -811,9 +812,6 @@ namespace System.Threading
 			// The list is sorted, so the walk stops at the first deadline later than expiration.
 			while (deadline != null && deadline.Expiration <= expiration)
 			{
-				deadline.Item.Operation.OnDeadline(deadline.Action);
-				hasTriggered = true;
-
 				if (deadline.Handles != null)
 				{
 				    hasChangedHandles = true;
@@ -826,10 +824,20 @@ namespace System.Threading
 
 			if (lastDeadline != null)
 			{
-				// We processed some deadlines. Split the list
+				// Split off the due deadlines before firing them, so an abort, which clears its
+				// item's deadlines from the list, leaves the rest of the list intact
+				Deadline dueDeadline = _headDeadline;
 				_headDeadline   = deadline;
 				lastDeadline.Next = null;
 				lastDeadline = null;
+
+				while (dueDeadline != null)
+				{
+					nextDeadline = dueDeadline.Next;
+					dueDeadline.Item.Operation.OnDeadline(dueDeadline.Action);
+					hasTriggered = true;
+					dueDeadline = nextDeadline;
+				}
 			}
 
 			// Process all handles

@@ -22,6 +22,7 @@ using System.Security;
 using System.Security.Permissions;
 using Microsoft.Win32;
 using System.Windows;
+using System.Windows.Threading;
 using MS.Utility;
 
 namespace System.Threading
@@ -1491,6 +1492,7 @@ namespace System.Threading
         private void ExecuteOperation(UIContextOperation operation)
         {
             operation.DoWork();
+            operation.MarkCompleted();
         }
 
         private void WrappedDoWork(UIContextOperation operation)
