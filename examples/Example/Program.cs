@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Windows;
 using System.Windows.Threading;
 
 namespace Example
@@ -12,6 +13,7 @@ namespace Example
         {
             Console.WriteLine("CoreBase example");
             RunContext();
+            RunProperties();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -43,6 +45,34 @@ namespace Example
             context.Exit();
             context.Dispose();
         }
+
+        // Registered properties set, read, listed and cleared on the caller's own object.
+        static void RunProperties()
+        {
+            Shape shape = new Shape();
+            Console.WriteLine("Width default: " + shape.GetValue(Shape.WidthProperty));
+            shape.SetValue(Shape.WidthProperty, 25.0);
+            shape.SetValue(Shape.TitleProperty, "box");
+            Console.WriteLine("Width: " + shape.GetValue(Shape.WidthProperty) + ", Title: " + shape.GetValue(Shape.TitleProperty));
+            LocalValueEnumerator locals = shape.GetLocalValueEnumerator();
+            while (locals.MoveNext())
+            {
+                Console.WriteLine("local " + locals.Current.Property.Name + " = " + locals.Current.Value);
+            }
+            shape.ClearValue(Shape.WidthProperty);
+            Console.WriteLine("Width after clear: " + shape.GetValue(Shape.WidthProperty));
+            try { shape.SetValue(Shape.WidthProperty, -1.0); }
+            catch (ArgumentException e) { Console.WriteLine("refused: " + e.Message); }
+        }
+    }
+
+    // A caller's own object with two properties, one of them watched.
+    class Shape : DependencyObject
+    {
+        public static readonly DependencyProperty WidthProperty = DependencyProperty.Register("Width", typeof(double), typeof(Shape),
+            new PropertyMetadata(10.0, delegate(DependencyObject d) { Console.WriteLine("Width invalidated"); }),
+            delegate(object value) { return (double)value >= 0; });
+        public static readonly DependencyProperty TitleProperty = DependencyProperty.Register("Title", typeof(string), typeof(Shape));
     }
 
     // The host's message loop: runs the context's queued work until none is left to run.

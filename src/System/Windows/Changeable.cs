@@ -13,6 +13,7 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace System.Windows
 {
@@ -993,6 +994,87 @@ namespace System.Windows
             // Example: a singleton held with count 2 plus one more registration becomes a
             // dictionary entry with count 3.
             ListenerDictionary[SingletonResult] = previousSingletonCount + additionalCountForSingleton;
+        }
+
+        private void HandlerAddCore(EventHandler handler, uint count)
+        {
+            if (!IsStorageForHandler)
+            {
+                // The field held at most a cached clone; it now holds the handler.
+                _state |= InternalState.StorageIsForHandlers;
+                _handlerStorageOrLastClone = null;
+            }
+
+            if (IsHandlerSingleton)
+            {
+                if (SingletonHandler == null)
+                {
+                    SingletonHandler = handler;
+                    SingletonCount = (ushort)count;
+                }
+                else if (SingletonHandler == handler && SingletonCount + count <= ushort.MaxValue)
+                {
+                    SingletonCount = (ushort)(SingletonCount + count);
+                }
+                else if (SingletonHandler == handler)
+                {
+                    SwapToDictionary(count);
+                }
+                else
+                {
+                    SwapToDictionary(0);
+                    ListenerDictionary[handler] = count;
+                }
+            }
+            else
+            {
+                object previous = ListenerDictionary[handler];
+                ListenerDictionary[handler] = (previous == null ? 0 : (uint)previous) + count;
+            }
+        }
+
+        private void HandlerRemoveCore(EventHandler handler, uint count)
+        {
+            if (!IsStorageForHandler)
+            {
+                return;
+            }
+
+            if (IsHandlerSingleton)
+            {
+                if (SingletonHandler != handler)
+                {
+                    return;
+                }
+                if (count < SingletonCount)
+                {
+                    SingletonCount = (ushort)(SingletonCount - count);
+                    return;
+                }
+            }
+            else
+            {
+                object previous = ListenerDictionary[handler];
+                if (previous == null)
+                {
+                    return;
+                }
+                if (count < (uint)previous)
+                {
+                    ListenerDictionary[handler] = (uint)previous - count;
+                    return;
+                }
+                ListenerDictionary.Remove(handler);
+                if (ListenerDictionary.Count > 0)
+                {
+                    return;
+                }
+            }
+
+            // The last handler is gone: the field goes back to holding no handlers.
+            _handlerStorageOrLastClone = null;
+            SingletonCount = 0;
+            _state &= ~(InternalState.StorageIsForHandlers | InternalState.HandlerIsDictionary);
         }
 
         private bool IsStorageForHandler

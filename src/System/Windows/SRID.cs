@@ -61,6 +61,7 @@ namespace System.Windows
         public static SRID InvalidBlockSize { get { return new SRID("InvalidBlockSize"); } }
         public static SRID InvalidCollection { get { return new SRID("InvalidCollection"); } }
         public static SRID InvalidNestedContainerScheme { get { return new SRID("InvalidNestedContainerScheme"); } }
+        public static SRID InvalidPropertyValue { get { return new SRID("InvalidPropertyValue"); } }
         public static SRID InvalidTableType { get { return new SRID("InvalidTableType"); } }
         public static SRID LengthLEQZero { get { return new SRID("LengthLEQZero"); } }
         public static SRID LengthNotSupported { get { return new SRID("LengthNotSupported"); } }
@@ -82,6 +83,7 @@ namespace System.Windows
         public static SRID ParameterMustBeBetween { get { return new SRID("ParameterMustBeBetween"); } }
         public static SRID PositionNotSupported { get { return new SRID("PositionNotSupported"); } }
         public static SRID PropertyAlreadyRegistered { get { return new SRID("PropertyAlreadyRegistered"); } }
+        public static SRID PropertyIsReadOnly { get { return new SRID("PropertyIsReadOnly"); } }
         public static SRID PropertyTagEmptyString { get { return new SRID("PropertyTagEmptyString"); } }
         public static SRID QueryFragmentInvalid { get { return new SRID("QueryFragmentInvalid"); } }
         public static SRID RMNotAllowedToDecrypt { get { return new SRID("RMNotAllowedToDecrypt"); } }
