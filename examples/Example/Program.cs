@@ -1,8 +1,11 @@
 // Plays the caller's part: runs the library's jobs and prints what came back.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
 using System.Threading;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
 
 namespace Example
@@ -14,6 +17,7 @@ namespace Example
             Console.WriteLine("CoreBase example");
             RunContext();
             RunProperties();
+            RunConverters();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -63,6 +67,23 @@ namespace Example
             Console.WriteLine("Width after clear: " + shape.GetValue(Shape.WidthProperty));
             try { shape.SetValue(Shape.WidthProperty, -1.0); }
             catch (ArgumentException e) { Console.WriteLine("refused: " + e.Message); }
+        }
+
+        // Text to Point, Size, Rect and Vector and back, and a virtual key to a Key and back.
+        static void RunConverters()
+        {
+            CultureInfo culture = CultureInfo.InvariantCulture;
+            TypeConverter[] converters = { new PointConverter(), new SizeConverter(), new RectConverter(), new VectorConverter() };
+            string[] texts = { "1,2", "3,4", "0,0,5,6", "7,8" };
+            for (int i = 0; i < texts.Length; i++)
+            {
+                object value = converters[i].ConvertFrom(null, culture, texts[i]);
+                Console.WriteLine(value.GetType().Name + ": " + converters[i].ConvertTo(null, culture, value, typeof(string)));
+            }
+            try { new PointConverter().ConvertFrom(null, culture, "1,x"); }
+            catch (FormatException e) { Console.WriteLine("\"1,x\" as a Point: " + e.GetType().Name + ": " + e.Message); }
+            Key key = KeyInterop.KeyFromVirtualKey(0x41);
+            Console.WriteLine("virtual key 0x41: " + key + ", back: 0x" + KeyInterop.VirtualKeyFromKey(key).ToString("X2"));
         }
     }
 

@@ -78,6 +78,7 @@ namespace System.Windows
         public static SRID NotUpdatableByVersion { get { return new SRID("NotUpdatableByVersion"); } }
         public static SRID NothingToSign { get { return new SRID("NothingToSign"); } }
         public static SRID NullCompoundFileReference { get { return new SRID("NullCompoundFileReference"); } }
+        public static SRID NumberListCount { get { return new SRID("NumberListCount"); } }
         public static SRID OffsetNegative { get { return new SRID("OffsetNegative"); } }
         public static SRID OverridingMetadataDoesNotMatchBaseMetadataType { get { return new SRID("OverridingMetadataDoesNotMatchBaseMetadataType"); } }
         public static SRID ParameterMustBeBetween { get { return new SRID("ParameterMustBeBetween"); } }
