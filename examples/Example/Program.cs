@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
+using System.IO.CompoundFile;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
@@ -18,6 +20,7 @@ namespace Example
             RunContext();
             RunProperties();
             RunConverters();
+            RunCompoundFile();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -84,6 +87,38 @@ namespace Example
             catch (FormatException e) { Console.WriteLine("\"1,x\" as a Point: " + e.GetType().Name + ": " + e.Message); }
             Key key = KeyInterop.KeyFromVirtualKey(0x41);
             Console.WriteLine("virtual key 0x41: " + key + ", back: 0x" + KeyInterop.VirtualKeyFromKey(key).ToString("X2"));
+        }
+
+        // A compound file: a storage with two streams, one deleted, reopened read-only.
+        static void RunCompoundFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "corebase-example.cfb");
+            StorageRoot root = StorageRoot.Open(path, FileMode.Create, FileAccess.ReadWrite);
+            StorageInfo docs = new StorageInfo(root, "Docs");
+            docs.Create();
+            foreach (string name in new string[] { "First", "Second" })
+            {
+                using (StreamWriter writer = new StreamWriter(new StreamInfo(docs, name).Create()))
+                {
+                    writer.Write("text of " + name);
+                }
+            }
+            foreach (StreamInfo stream in docs)
+            {
+                Console.WriteLine("stream: " + stream.FullName);
+            }
+            new StreamInfo(docs, "First").Delete();
+            root.Close();
+
+            root = StorageRoot.Open(path, FileMode.Open, FileAccess.Read);
+            StreamInfo second = new StreamInfo(root, "Docs\\Second");
+            using (StreamReader reader = new StreamReader(second.Open(FileMode.Open)))
+            {
+                Console.WriteLine("read back: " + reader.ReadToEnd());
+            }
+            try { second.Open(FileMode.Open, FileAccess.Write); }
+            catch (UnauthorizedAccessException e) { Console.WriteLine("write on read-only: " + e.GetType().Name + ": " + e.Message); }
+            root.Close();
         }
     }
 

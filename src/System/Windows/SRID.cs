@@ -51,6 +51,8 @@ namespace System.Windows
         public static SRID DigitalSignatureStorageCorrupt { get { return new SRID("DigitalSignatureStorageCorrupt"); } }
         public static SRID DuplicateRenditionEntry { get { return new SRID("DuplicateRenditionEntry"); } }
         public static SRID DuplicateSigAssemblyMapEntry { get { return new SRID("DuplicateSigAssemblyMapEntry"); } }
+        public static SRID ElementExists { get { return new SRID("ElementExists"); } }
+        public static SRID ElementNotFound { get { return new SRID("ElementNotFound"); } }
         public static SRID EmptyMimeType { get { return new SRID("EmptyMimeType"); } }
         public static SRID FeatureIDMismatch { get { return new SRID("FeatureIDMismatch"); } }
         public static SRID FlushNotSupported { get { return new SRID("FlushNotSupported"); } }
@@ -108,6 +110,7 @@ namespace System.Windows
         public static SRID SignatureNotFound { get { return new SRID("SignatureNotFound"); } }
         public static SRID SourcePathAttributeRequired { get { return new SRID("SourcePathAttributeRequired"); } }
         public static SRID StartStreamAlreadySpecified { get { return new SRID("StartStreamAlreadySpecified"); } }
+        public static SRID StorageNotEmpty { get { return new SRID("StorageNotEmpty"); } }
         public static SRID StreamInfoExpected { get { return new SRID("StreamInfoExpected"); } }
         public static SRID StreamPositionNegative { get { return new SRID("StreamPositionNegative"); } }
         public static SRID SubStreamMustSeek { get { return new SRID("SubStreamMustSeek"); } }

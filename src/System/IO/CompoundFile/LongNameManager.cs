@@ -15,6 +15,7 @@ using System.Diagnostics;
 using System.Collections;
 using System.Text;
 using System.Windows;
+using MS.Internal.CompoundFile;
 
 namespace System.IO.CompoundFile
 {

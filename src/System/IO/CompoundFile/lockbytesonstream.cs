@@ -9,6 +9,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Windows;
+using MS.Internal.CompoundFile;
 
 namespace System.IO.CompoundFile
 {

@@ -14,7 +14,6 @@ using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using MS.Internal.CompoundFile;
-using MS.Internal.Packaging;
 
 namespace System.IO.CompoundFile
 {

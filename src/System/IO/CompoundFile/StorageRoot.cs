@@ -1,0 +1,85 @@
+/*
+ * The root storage of a compound file, opened on a path or on a seekable Stream (through
+ * LockBytesOnStream). OpenAccess is the access it was opened with; Close commits the changes of a
+ * writable root and closes the file.
+ */
+namespace System.IO.CompoundFile
+{
+    using System;
+    using System.IO;
+    using MS.Internal.CompoundFile;
+
+    public class StorageRoot : StorageInfo, IDisposable
+    {
+        private FileAccess _openAccess;
+
+        private StorageRoot(Native.SecuritySuppressedIStorage storage, FileAccess access)
+            : base(storage)
+        {
+            _openAccess = access;
+        }
+
+        public static StorageRoot Open(string path, FileMode mode, FileAccess access)
+        {
+            ContainerUtilities.CheckAgainstNull(path, "path");
+            int stgMode = (access == FileAccess.Read ? Native.STGM_READ : Native.STGM_READWRITE) | Native.STGM_SHARE_EXCLUSIVE;
+            Native.SecuritySuppressedIStorage storage;
+            if (mode == FileMode.Create || mode == FileMode.CreateNew || (mode == FileMode.OpenOrCreate && !File.Exists(path)))
+            {
+                Native.StgCreateDocfile(path, stgMode | Native.STGM_CREATE, 0, out storage);
+            }
+            else
+            {
+                Native.StgOpenStorage(path, null, stgMode, IntPtr.Zero, 0, out storage);
+            }
+            return new StorageRoot(storage, access);
+        }
+
+        // An empty stream gets a new compound file; the stream's CanWrite gives the access.
+        public static StorageRoot Open(Stream baseStream)
+        {
+            ContainerUtilities.CheckAgainstNull(baseStream, "baseStream");
+            FileAccess access = baseStream.CanWrite ? FileAccess.ReadWrite : FileAccess.Read;
+            int stgMode = (access == FileAccess.Read ? Native.STGM_READ : Native.STGM_READWRITE) | Native.STGM_SHARE_EXCLUSIVE;
+            LockBytesOnStream lockBytes = new LockBytesOnStream(baseStream);
+            Native.SecuritySuppressedIStorage storage;
+            if (baseStream.Length == 0)
+            {
+                Native.StgCreateDocfileOnILockBytes(lockBytes, stgMode | Native.STGM_CREATE, 0, out storage);
+            }
+            else
+            {
+                Native.StgOpenStorageOnILockBytes(lockBytes, null, stgMode, IntPtr.Zero, 0, out storage);
+            }
+            return new StorageRoot(storage, access);
+        }
+
+        public FileAccess OpenAccess
+        {
+            get { return _openAccess; }
+        }
+
+        public void Flush()
+        {
+            if (_openAccess != FileAccess.Read)
+            {
+                core.securitySuppressedIStorage.Commit(0);
+            }
+        }
+
+        public void Close()
+        {
+            if (core.securitySuppressedIStorage != null)
+            {
+                Flush();
+                core.securitySuppressedIStorage.Release();
+                core.securitySuppressedIStorage = null;
+            }
+        }
+
+        void IDisposable.Dispose()
+        {
+            Close();
+        }
+    }
+}

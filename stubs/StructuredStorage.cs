@@ -1,0 +1,271 @@
+/*
+ * REPLACEMENT for the operating system's structured-storage engine, which this platform lacks. It
+ * implements the entry points and interfaces that MS.Internal.CompoundFile.Native declares over
+ * the OpenMcdf package, which reads and writes real compound files: on a path, or on an
+ * ILockBytes through a stream that forwards to it. Only the members the library calls are here.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices.ComTypes;
+using OpenMcdf;
+
+namespace MS.Internal.CompoundFile
+{
+    internal static partial class Native
+    {
+        internal static partial void StgCreateDocfile(string pwcsName, int grfMode, int reserved, out SecuritySuppressedIStorage ppstgOpen)
+        {
+            ppstgOpen = new StorageOnMcdf(RootStorage.Create(pwcsName));
+        }
+
+        internal static partial void StgOpenStorage(string pwcsName, SecuritySuppressedIStorage pstgPriority, int grfMode, IntPtr snbExclude, int reserved, out SecuritySuppressedIStorage ppstgOpen)
+        {
+            FileAccess access = (grfMode & (STGM_WRITE | STGM_READWRITE)) == 0 ? FileAccess.Read : FileAccess.ReadWrite;
+            ppstgOpen = new StorageOnMcdf(RootStorage.Open(pwcsName, FileMode.Open, access));
+        }
+
+        internal static partial void StgCreateDocfileOnILockBytes(ILockBytes plkbyt, int grfMode, int reserved, out SecuritySuppressedIStorage ppstgOpen)
+        {
+            ppstgOpen = new StorageOnMcdf(RootStorage.Create(new LockBytesStream(plkbyt), OpenMcdf.Version.V3, StorageModeFlags.LeaveOpen));
+        }
+
+        internal static partial void StgOpenStorageOnILockBytes(ILockBytes plkbyt, SecuritySuppressedIStorage pstgPriority, int grfMode, IntPtr snbExclude, int reserved, out SecuritySuppressedIStorage ppstgOpen)
+        {
+            ppstgOpen = new StorageOnMcdf(RootStorage.Open(new LockBytesStream(plkbyt), StorageModeFlags.LeaveOpen));
+        }
+
+        private static STATSTG StatOf(EntryInfo entry)
+        {
+            STATSTG statstg = new STATSTG();
+            statstg.pwcsName = entry.Name;
+            statstg.type = entry.Type == EntryType.Storage ? STGTY_STORAGE : STGTY_STREAM;
+            statstg.cbSize = entry.Length;
+            return statstg;
+        }
+
+        private sealed class StorageOnMcdf : SecuritySuppressedIStorage
+        {
+            private readonly Storage _storage;
+
+            internal StorageOnMcdf(Storage storage)
+            {
+                _storage = storage;
+            }
+
+            public void CreateStream(string pwcsName, int grfMode, int reserved1, int reserved2, out SecuritySuppressedIStream ppstm)
+            {
+                if ((grfMode & STGM_CREATE) != 0 && _storage.ContainsEntry(pwcsName))
+                {
+                    _storage.Delete(pwcsName);
+                }
+                _storage.CreateStream(pwcsName).Dispose();
+                ppstm = new StreamOnMcdf(_storage, pwcsName);
+            }
+
+            public int OpenStream(string pwcsName, IntPtr reserved1, int grfMode, int reserved2, out SecuritySuppressedIStream ppstm)
+            {
+                EntryInfo entry;
+                ppstm = _storage.TryGetEntryInfo(pwcsName, out entry) && entry.Type == EntryType.Stream ? new StreamOnMcdf(_storage, pwcsName) : null;
+                return ppstm == null ? STG_E_FILENOTFOUND : S_OK;
+            }
+
+            public void CreateStorage(string pwcsName, int grfMode, int reserved1, int reserved2, out SecuritySuppressedIStorage ppstg)
+            {
+                if ((grfMode & STGM_CREATE) != 0 && _storage.ContainsEntry(pwcsName))
+                {
+                    _storage.Delete(pwcsName);
+                }
+                ppstg = new StorageOnMcdf(_storage.CreateStorage(pwcsName));
+            }
+
+            public int OpenStorage(string pwcsName, SecuritySuppressedIStorage pstgPriority, int grfMode, IntPtr snbExclude, int reserved, out SecuritySuppressedIStorage ppstg)
+            {
+                Storage storage;
+                ppstg = _storage.TryOpenStorage(pwcsName, out storage) ? new StorageOnMcdf(storage) : null;
+                return ppstg == null ? STG_E_FILENOTFOUND : S_OK;
+            }
+
+            public void Commit(int grfCommitFlags)
+            {
+                RootStorage root = _storage as RootStorage;
+                if (root != null && root.CanWrite)
+                {
+                    root.Flush(false);
+                }
+            }
+
+            public void EnumElements(int reserved1, IntPtr reserved2, int reserved3, out IEnumSTATSTG ppenum)
+            {
+                ppenum = new EntryEnumerator(_storage.EnumerateEntries().GetEnumerator());
+            }
+
+            public void DestroyElement(string pwcsName)
+            {
+                _storage.Delete(pwcsName);
+            }
+
+            public void Release()
+            {
+                RootStorage root = _storage as RootStorage;
+                if (root != null)
+                {
+                    root.Dispose();
+                }
+            }
+        }
+
+        // Each call opens the engine's stream afresh and closes it again, so an entry it caches
+        // never goes stale while other elements of the storage change.
+        private sealed class StreamOnMcdf : SecuritySuppressedIStream
+        {
+            private readonly Storage _storage;
+            private readonly string _name;
+            private long _position;
+
+            internal StreamOnMcdf(Storage storage, string name)
+            {
+                _storage = storage;
+                _name = name;
+            }
+
+            public void Read(byte[] pv, int cb, out int pcbRead)
+            {
+                using (CfbStream stream = _storage.OpenStream(_name))
+                {
+                    stream.Position = _position;
+                    pcbRead = stream.Read(pv, 0, cb);
+                    _position += pcbRead;
+                }
+            }
+
+            public void Write(byte[] pv, int cb, out int pcbWritten)
+            {
+                using (CfbStream stream = _storage.OpenStream(_name))
+                {
+                    stream.Position = _position;
+                    stream.Write(pv, 0, cb);
+                    _position += cb;
+                    pcbWritten = cb;
+                }
+            }
+
+            public void Seek(long dlibMove, int dwOrigin, out long plibNewPosition)
+            {
+                STATSTG statstg;
+                Stat(out statstg, 0);
+                _position = dlibMove + ((SeekOrigin)dwOrigin == SeekOrigin.Begin ? 0 : (SeekOrigin)dwOrigin == SeekOrigin.Current ? _position : statstg.cbSize);
+                plibNewPosition = _position;
+            }
+
+            public void SetSize(long libNewSize)
+            {
+                using (CfbStream stream = _storage.OpenStream(_name))
+                {
+                    stream.SetLength(libNewSize);
+                }
+            }
+
+            public void Commit(int grfCommitFlags)
+            {
+            }
+
+            public void Stat(out STATSTG pstatstg, int grfStatFlag)
+            {
+                EntryInfo entry;
+                _storage.TryGetEntryInfo(_name, out entry);
+                pstatstg = StatOf(entry);
+            }
+
+            public void Release()
+            {
+            }
+        }
+
+        private sealed class EntryEnumerator : IEnumSTATSTG
+        {
+            private readonly IEnumerator<EntryInfo> _entries;
+
+            internal EntryEnumerator(IEnumerator<EntryInfo> entries)
+            {
+                _entries = entries;
+            }
+
+            public void Next(int celt, STATSTG[] rgelt, out int pceltFetched)
+            {
+                pceltFetched = 0;
+                while (pceltFetched < celt && _entries.MoveNext())
+                {
+                    rgelt[pceltFetched++] = StatOf(_entries.Current);
+                }
+            }
+        }
+
+        // The storage engine's view of an ILockBytes: a seekable stream over its ReadAt and WriteAt.
+        private sealed class LockBytesStream : Stream
+        {
+            private readonly ILockBytes _lockBytes;
+            private long _position;
+
+            internal LockBytesStream(ILockBytes lockBytes)
+            {
+                _lockBytes = lockBytes;
+            }
+
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return true; } }
+            public override bool CanWrite { get { return true; } }
+
+            public override long Length
+            {
+                get
+                {
+                    STATSTG statstg;
+                    _lockBytes.Stat(out statstg, 0);
+                    return statstg.cbSize;
+                }
+            }
+
+            public override long Position
+            {
+                get { return _position; }
+                set { _position = value; }
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                byte[] data = new byte[count];
+                int read;
+                _lockBytes.ReadAt((ulong)_position, data, count, out read);
+                Array.Copy(data, 0, buffer, offset, read);
+                _position += read;
+                return read;
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                byte[] data = new byte[count];
+                Array.Copy(buffer, offset, data, 0, count);
+                int written;
+                _lockBytes.WriteAt((ulong)_position, data, count, out written);
+                _position += written;
+            }
+
+            public override long Seek(long offset, SeekOrigin origin)
+            {
+                _position = offset + (origin == SeekOrigin.Begin ? 0 : origin == SeekOrigin.Current ? _position : Length);
+                return _position;
+            }
+
+            public override void SetLength(long value)
+            {
+                _lockBytes.SetSize((ulong)value);
+            }
+
+            public override void Flush()
+            {
+                _lockBytes.Flush();
+            }
+        }
+    }
+}

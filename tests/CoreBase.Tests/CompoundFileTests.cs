@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.CompoundFile;
+using MS.Internal.CompoundFile;
+using Xunit;
+
+namespace CoreBase.Tests
+{
+    public class CompoundFileTests : IDisposable
+    {
+        readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cfb");
+
+        public void Dispose()
+        {
+            File.Delete(_path);
+        }
+
+        static void Write(StreamInfo stream, string text)
+        {
+            using (StreamWriter writer = new StreamWriter(stream.Create()))
+            {
+                writer.Write(text);
+            }
+        }
+
+        static string Read(StreamInfo stream)
+        {
+            using (StreamReader reader = new StreamReader(stream.Open(FileMode.Open)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        static List<string> Names(StorageInfo storage)
+        {
+            List<string> names = new List<string>();
+            foreach (object child in storage)
+            {
+                names.Add(child is StreamInfo ? ((StreamInfo)child).Name : ((StorageInfo)child).Name + "\\");
+            }
+            names.Sort();
+            return names;
+        }
+
+        [Fact]
+        public void WrittenStreamsAndStoragesSurviveReopen()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            Write(new StreamInfo(root, "A\\B\\data"), "nested");
+            string longName = new string('n', 40);
+            Write(new StreamInfo(root, longName), "long");
+            root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.ReadWrite);
+            StreamInfo nested = new StreamInfo(new StorageInfo(root, "A"), "B\\data");
+            Assert.Equal("A\\B\\data", nested.FullName);
+            Assert.Equal("nested", Read(nested));
+            Assert.Equal(6, nested.Length);
+            Assert.Equal(new List<string> { "A\\", longName }, Names(root));
+            Assert.Equal("long", Read(new StreamInfo(root, longName)));
+            root.Close();
+        }
+
+        [Fact]
+        public void ListAndDelete()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            StorageInfo docs = new StorageInfo(root, "Docs");
+            Write(new StreamInfo(docs, "one"), "1");
+            Write(new StreamInfo(docs, "two"), "2");
+            Assert.Equal(new List<string> { "one", "two" }, Names(docs));
+            new StreamInfo(docs, "one").Delete();
+            Assert.False(new StreamInfo(docs, "one").Exists);
+            Assert.Equal(new List<string> { "two" }, Names(docs));
+            Assert.Throws<IOException>(() => docs.Delete(false));
+            docs.Delete(true);
+            Assert.False(docs.Exists);
+            Assert.False(new StreamInfo(root, "Docs\\two").Exists);
+            Assert.Throws<FileNotFoundException>(() => new StreamInfo(docs, "two").Open(FileMode.Open));
+            root.Close();
+        }
+
+        [Fact]
+        public void RootOnAMemoryStream()
+        {
+            MemoryStream memory = new MemoryStream();
+            StorageRoot root = StorageRoot.Open(memory);
+            StreamInfo stream = new StreamInfo(root, "s");
+            using (Stream s = stream.Create())
+            {
+                s.Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
+                s.Seek(1, SeekOrigin.Begin);
+                byte[] two = new byte[2];
+                Assert.Equal(2, s.Read(two, 0, 2));
+                Assert.Equal(new byte[] { 2, 3 }, two);
+            }
+            root.Close();
+            Assert.True(memory.Length > 0);
+
+            root = StorageRoot.Open(new MemoryStream(memory.ToArray(), false));
+            Assert.Equal(FileAccess.Read, root.OpenAccess);
+            Assert.Equal(5, new StreamInfo(root, "s").Length);
+            root.Close();
+        }
+
+        [Fact]
+        public void ReadOnlyRootRefusesWrites()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            Write(new StreamInfo(root, "s"), "x");
+            root.Close();
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.Read);
+            StreamInfo stream = new StreamInfo(root, "s");
+            Assert.Throws<UnauthorizedAccessException>(() => stream.Open(FileMode.Open, FileAccess.ReadWrite));
+            using (Stream s = stream.Open(FileMode.Open))
+            {
+                Assert.False(s.CanWrite);
+                Assert.Throws<NotSupportedException>(() => s.WriteByte(1));
+            }
+            root.Close();
+        }
+
+        [Fact]
+        public void PaddedStringsRoundTrip()
+        {
+            foreach (string text in new[] { "odd", "even" })
+            {
+                MemoryStream memory = new MemoryStream();
+                int written = ContainerUtilities.WriteByteLengthPrefixedDWordPaddedUnicodeString(new BinaryWriter(memory), text);
+                Assert.Equal(memory.Length, written);
+                Assert.Equal(0, written % 4);
+                Assert.Equal(written, ContainerUtilities.WriteByteLengthPrefixedDWordPaddedUnicodeString(null, text));
+                memory.Position = 0;
+                int read;
+                Assert.Equal(text, ContainerUtilities.ReadByteLengthPrefixedDWordPaddedUnicodeString(new BinaryReader(memory), out read));
+                Assert.Equal(written, read);
+            }
+        }
+    }
+}
