@@ -2,7 +2,8 @@
  * REPLACEMENT for the operating system's structured-storage engine, which this platform lacks. It
  * implements the entry points and interfaces that MS.Internal.CompoundFile.Native declares over
  * the OpenMcdf package, which reads and writes real compound files: on a path, or on an
- * ILockBytes through a stream that forwards to it. Only the members the library calls are here.
+ * ILockBytes through a stream that forwards to it. A property set is kept in a stream of the file
+ * as a count and name/value string pairs. Only the members the library calls are here.
  */
 using System;
 using System.Collections.Generic;
@@ -33,6 +34,16 @@ namespace MS.Internal.CompoundFile
         internal static partial void StgOpenStorageOnILockBytes(ILockBytes plkbyt, SecuritySuppressedIStorage pstgPriority, int grfMode, IntPtr snbExclude, int reserved, out SecuritySuppressedIStorage ppstgOpen)
         {
             ppstgOpen = new StorageOnMcdf(RootStorage.Open(new LockBytesStream(plkbyt), StorageModeFlags.LeaveOpen));
+        }
+
+        internal static partial void StgCreatePropStg(SecuritySuppressedIStream pUnk, ref Guid fmtid, ref Guid pclsid, int grfFlags, int dwReserved, out SecuritySuppressedIPropertyStorage ppPropStg)
+        {
+            ppPropStg = new PropertyStorageOnStream(pUnk, false);
+        }
+
+        internal static partial void StgOpenPropStg(SecuritySuppressedIStream pUnk, ref Guid fmtid, int grfFlags, int dwReserved, out SecuritySuppressedIPropertyStorage ppPropStg)
+        {
+            ppPropStg = new PropertyStorageOnStream(pUnk, true);
         }
 
         private static STATSTG StatOf(EntryInfo entry)
@@ -179,6 +190,68 @@ namespace MS.Internal.CompoundFile
 
             public void Release()
             {
+            }
+        }
+
+        private sealed class PropertyStorageOnStream : SecuritySuppressedIPropertyStorage
+        {
+            private readonly SecuritySuppressedIStream _stream;
+            private readonly Dictionary<string, string> _properties = new Dictionary<string, string>();
+
+            internal PropertyStorageOnStream(SecuritySuppressedIStream stream, bool load)
+            {
+                _stream = stream;
+                if (load)
+                {
+                    STATSTG statstg;
+                    long position;
+                    int read;
+                    stream.Stat(out statstg, 0);
+                    byte[] data = new byte[statstg.cbSize];
+                    stream.Seek(0, (int)SeekOrigin.Begin, out position);
+                    stream.Read(data, data.Length, out read);
+                    BinaryReader reader = new BinaryReader(new MemoryStream(data, 0, read));
+                    for (int count = reader.ReadInt32(); count > 0; count--)
+                    {
+                        string name = reader.ReadString();
+                        _properties[name] = reader.ReadString();
+                    }
+                }
+            }
+
+            public void ReadMultiple(int cpspec, string[] rgpspec, string[] rgpropvar)
+            {
+                for (int i = 0; i < cpspec; i++)
+                {
+                    string value;
+                    _properties.TryGetValue(rgpspec[i], out value);
+                    rgpropvar[i] = value;
+                }
+            }
+
+            public void WriteMultiple(int cpspec, string[] rgpspec, string[] rgpropvar, int propidNameFirst)
+            {
+                for (int i = 0; i < cpspec; i++)
+                {
+                    _properties[rgpspec[i]] = rgpropvar[i];
+                }
+            }
+
+            public void Commit(int grfCommitFlags)
+            {
+                MemoryStream data = new MemoryStream();
+                BinaryWriter writer = new BinaryWriter(data);
+                writer.Write(_properties.Count);
+                foreach (KeyValuePair<string, string> property in _properties)
+                {
+                    writer.Write(property.Key);
+                    writer.Write(property.Value);
+                }
+                long position;
+                int written;
+                _stream.SetSize(0);
+                _stream.Seek(0, (int)SeekOrigin.Begin, out position);
+                _stream.Write(data.ToArray(), (int)data.Length, out written);
             }
         }
 

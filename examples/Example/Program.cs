@@ -21,6 +21,7 @@ namespace Example
             RunProperties();
             RunConverters();
             RunCompoundFile();
+            RunNamesTypesAndMetadata();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -118,6 +119,39 @@ namespace Example
             }
             try { second.Open(FileMode.Open, FileAccess.Write); }
             catch (UnauthorizedAccessException e) { Console.WriteLine("write on read-only: " + e.GetType().Name + ": " + e.Message); }
+            root.Close();
+        }
+
+        static void RunNamesTypesAndMetadata()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "corebase-example-metadata.cfb");
+            string longName = "A stream name longer than the engine's 31";
+            CompoundFileMetadataKey key = new CompoundFileMetadataKey("Author", "Example");
+            StorageRoot root = StorageRoot.Open(path, FileMode.Create, FileAccess.ReadWrite);
+            StreamInfo stream = new StreamInfo(root, longName);
+            stream.Create().Close();
+            new StreamInfo(root, "Other").Create().Close();
+            stream.MimeType = "text/plain";
+            CompoundFileMetadataDictionary metadata = stream.Metadata();
+            metadata[key] = "Ann";
+            metadata.Flush();
+            StreamInfoCollection parts = new StreamInfoCollection("Parts", stream);
+            parts.Add(stream);
+            parts.Add(new StreamInfo(root, "Other"));
+            parts.Flush();
+            root.Close();
+
+            root = StorageRoot.Open(path, FileMode.Open, FileAccess.Read);
+            foreach (StreamInfo child in root)
+            {
+                Console.WriteLine("stream: " + child.Name + " (" + child.Name.Length + " characters)");
+            }
+            stream = new StreamInfo(root, longName);
+            Console.WriteLine("type: " + stream.MimeType + ", author: " + stream.Metadata()[key]);
+            foreach (StreamInfo part in new StreamInfoCollection("Parts", stream))
+            {
+                Console.WriteLine("collection: " + part.Name);
+            }
             root.Close();
         }
     }

@@ -137,5 +137,87 @@ namespace CoreBase.Tests
                 Assert.Equal(written, read);
             }
         }
+
+        [Fact]
+        public void MimeTypeSetChangedAndRemovedSurvivesReopen()
+        {
+            foreach (string type in new[] { "text/plain", "text/xml", null })
+            {
+                StorageRoot root = StorageRoot.Open(_path, type == "text/plain" ? FileMode.Create : FileMode.Open, FileAccess.ReadWrite);
+                StreamInfo stream = new StreamInfo(root, "s");
+                new StreamInfo(root, "other").MimeType = "text/plain";
+                stream.MimeType = type;
+                root.Close();
+                root = StorageRoot.Open(_path, FileMode.Open, FileAccess.Read);
+                Assert.Equal(type, new StreamInfo(root, "s").MimeType);
+                Assert.Equal("text/plain", new StreamInfo(root, "other").MimeType);
+                Assert.Throws<InvalidOperationException>(() => new StreamInfo(root, "s").MimeType = "a/b");
+                root.Close();
+            }
+        }
+
+        [Fact]
+        public void FormatVersionRoundTripAndRules()
+        {
+            FormatVersion version = new FormatVersion("Feature", new VersionTuple(3, 0), new VersionTuple(1, 5), new VersionTuple(2, 0));
+            MemoryStream memory = new MemoryStream();
+            int written = version.Write(memory);
+            memory.Position = 0;
+            int read;
+            FormatVersion back = FormatVersion.Read(memory, out read);
+            Assert.Equal(written, read);
+            Assert.Equal(memory.Length, read);
+            Assert.Equal("Feature", back.FeatureIdentifier);
+            Assert.True(back.WriterVersion == new VersionTuple(3, 0) && back.ReaderVersion == new VersionTuple(1, 5) && back.UpdaterVersion == new VersionTuple(2, 0));
+            Assert.True(back.IsReadableBy(new VersionTuple(1, 5)));
+            Assert.False(back.IsReadableBy(new VersionTuple(1, 4)));
+            Assert.True(back.IsUpdatableBy(new VersionTuple(2, 1)));
+            Assert.False(back.IsUpdatableBy(new VersionTuple(1, 9)));
+        }
+
+        [Fact]
+        public void MetadataValueSurvivesReopen()
+        {
+            CompoundFileMetadataKey key = new CompoundFileMetadataKey("Author", "Test");
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            Write(new StreamInfo(root, "s"), "x");
+            CompoundFileMetadataDictionary metadata = new StreamInfo(root, "s").Metadata();
+            metadata[key] = "Ann";
+            metadata.Flush();
+            root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.Read);
+            Assert.Equal(new List<string> { "s" }, Names(root));
+            metadata = new StreamInfo(root, "s").Metadata();
+            Assert.True(metadata.IsReadOnly);
+            Assert.Equal("Ann", metadata[key]);
+            Assert.False(metadata.Contains(new CompoundFileMetadataKey("Author", "Other")));
+            Assert.Throws<InvalidOperationException>(() => metadata[key] = "Bob");
+            root.Close();
+        }
+
+        [Fact]
+        public void StreamInfoCollectionSurvivesReopen()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            StreamInfo list = new StreamInfo(root, "list");
+            Write(list, "");
+            Assert.Throws<ArgumentException>(() => new StreamInfoCollection(" ", list));
+            StreamInfoCollection collection = new StreamInfoCollection("Parts", list);
+            collection.Add(new StreamInfo(root, "A\\one"));
+            collection.Add(new StreamInfo(root, "two"));
+            Assert.Throws<ArrayTypeMismatchException>(() => collection.Add("three"));
+            collection.Flush();
+            root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.Read);
+            collection = new StreamInfoCollection("Parts", new StreamInfo(root, "list"));
+            Assert.True(collection.IsReadOnly);
+            Assert.Equal(2, collection.Count);
+            Assert.Equal("A\\one", collection[0].FullName);
+            Assert.Equal("two", collection[1].Name);
+            Assert.Throws<InvalidOperationException>(() => collection.RemoveAt(0));
+            root.Close();
+        }
     }
 }

@@ -34,6 +34,11 @@ namespace MS.Internal.CompoundFile
 
         internal static partial void StgOpenStorageOnILockBytes(ILockBytes plkbyt, SecuritySuppressedIStorage pstgPriority, int grfMode, IntPtr snbExclude, int reserved, out SecuritySuppressedIStorage ppstgOpen);
 
+        // A property set kept in a stream: a new empty one, or the one the stream holds.
+        internal static partial void StgCreatePropStg(SecuritySuppressedIStream pUnk, ref Guid fmtid, ref Guid pclsid, int grfFlags, int dwReserved, out SecuritySuppressedIPropertyStorage ppPropStg);
+
+        internal static partial void StgOpenPropStg(SecuritySuppressedIStream pUnk, ref Guid fmtid, int grfFlags, int dwReserved, out SecuritySuppressedIPropertyStorage ppPropStg);
+
         internal interface SecuritySuppressedIStorage
         {
             void CreateStream(string pwcsName, int grfMode, int reserved1, int reserved2, out SecuritySuppressedIStream ppstm);
@@ -71,8 +76,15 @@ namespace MS.Internal.CompoundFile
             void Release();
         }
 
+        // Properties named by string and holding strings; a property that is not set reads null.
         internal interface SecuritySuppressedIPropertyStorage
         {
+            void ReadMultiple(int cpspec, string[] rgpspec, string[] rgpropvar);
+
+            void WriteMultiple(int cpspec, string[] rgpspec, string[] rgpropvar, int propidNameFirst);
+
+            // Writes the properties to the stream that holds the set.
+            void Commit(int grfCommitFlags);
         }
 
         internal interface IEnumSTATSTG

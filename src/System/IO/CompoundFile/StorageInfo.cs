@@ -103,6 +103,8 @@ namespace System.IO.CompoundFile
             core.securitySuppressedIStorage = null;
             core.elementInfoCores.Clear();
             core.longNameManager = null;
+            core.typeTable = null;
+            core.metadataManager = null;
             parentStorage.NameMapChanged(Name, core.storageNameInternal, true);
         }
 

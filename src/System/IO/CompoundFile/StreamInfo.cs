@@ -1,6 +1,7 @@
 /*
  * A stream in a compound file, named by its storage and a name or a backslash-separated path.
- * Its state lives in a StreamInfoCore that the storage keeps per child name. Each Open hands out
+ * Its state lives in a StreamInfoCore that the storage keeps per child name; its MIME type and
+ * metadata are kept by the storage's MimeTypeTable and metadata manager. Each Open hands out
  * a StreamStream with its own position over the shared IStream; a stream opened for reading only,
  * or in a root opened for reading only, refuses writes.
  */
@@ -69,6 +70,27 @@ namespace System.IO.CompoundFile
                 SafeIStream.Stat(out statstg, 0);
                 return statstg.cbSize;
             }
+        }
+
+        // The stream's MIME type, kept in its storage's type table; null when none is set, and
+        // setting null removes it.
+        public string MimeType
+        {
+            get { return TypeTable.GetTypeForStream(Name); }
+            set
+            {
+                TypeTable.SetTypeForStream(Name, value);
+                TypeTable.Flush();
+            }
+        }
+
+        public CompoundFileMetadataDictionary Metadata()
+        {
+            if (parentStorage.core.metadataManager == null)
+            {
+                parentStorage.core.metadataManager = new CompoundFileMetadataStorageManager(parentStorage);
+            }
+            return parentStorage.core.metadataManager.GetDictionary(core);
         }
 
         public Stream Create()
@@ -146,6 +168,18 @@ namespace System.IO.CompoundFile
                     core.securitySuppressedIStream = stream;
                 }
                 return core.securitySuppressedIStream;
+            }
+        }
+
+        private MimeTypeTable TypeTable
+        {
+            get
+            {
+                if (parentStorage.core.typeTable == null)
+                {
+                    parentStorage.core.typeTable = new MimeTypeTable(parentStorage);
+                }
+                return parentStorage.core.typeTable;
             }
         }
 

@@ -60,7 +60,11 @@ namespace System.IO.CompoundFile
 
             if (typeString == null)
             {  // Treat null as a signal to delete this entry.
-                _streamIDTable.Remove(streamName);
+                if (_streamIDTable.ContainsKey(streamName))
+                {
+                    _streamIDTable.Remove(streamName);
+                    _tableIsDirty = true;
+                }
                 return;
             }
 
