@@ -22,6 +22,7 @@ namespace Example
             RunConverters();
             RunCompoundFile();
             RunNamesTypesAndMetadata();
+            RunCompression();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -152,6 +153,37 @@ namespace Example
             {
                 Console.WriteLine("collection: " + part.Name);
             }
+            root.Close();
+        }
+
+        static void RunCompression()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "corebase-example-compressed.cfb");
+            byte[] data = new byte[100000];
+            for (int i = 0; i < data.Length; i++)
+            {
+                data[i] = (byte)"repeating text "[i % 15];
+            }
+            StorageRoot root = StorageRoot.Open(path, FileMode.Create, FileAccess.ReadWrite);
+            DataSpaceManager dataSpaces = root.GetDataSpaceManager();
+            dataSpaces.DefineTransform(DataSpaceManager.CompressionTransformIdentifier, "zip");
+            dataSpaces.DefineDataSpace(new string[] { "zip" }, "compressed");
+            ((CompressionTransform)dataSpaces.GetTransformFromName("zip")).MakeReady();
+            using (Stream stream = new StreamInfo(root, "Text").Create("compressed"))
+            {
+                stream.Write(data, 0, data.Length);
+                Console.WriteLine("compressed stream length: " + stream.Length);
+            }
+            Console.WriteLine("stored size: " + new StreamInfo(root, "Text").Length);
+            root.Close();
+
+            root = StorageRoot.Open(path, FileMode.Open, FileAccess.Read);
+            byte[] back = new byte[data.Length];
+            using (Stream stream = new StreamInfo(root, "Text").Open(FileMode.Open))
+            {
+                stream.Read(back, 0, back.Length);
+            }
+            Console.WriteLine("read back equal: " + data.AsSpan().SequenceEqual(back));
             root.Close();
         }
     }

@@ -219,5 +219,67 @@ namespace CoreBase.Tests
             Assert.Throws<InvalidOperationException>(() => collection.RemoveAt(0));
             root.Close();
         }
+
+        static CompressionTransform DefineCompressedSpace(StorageRoot root, int blockSize)
+        {
+            DataSpaceManager dataSpaces = root.GetDataSpaceManager();
+            dataSpaces.DefineTransform(DataSpaceManager.CompressionTransformIdentifier, "zip");
+            dataSpaces.DefineDataSpace(new[] { "zip" }, "compressed");
+            CompressionTransform transform = (CompressionTransform)dataSpaces.GetTransformFromName("zip");
+            transform.BlockSize = blockSize;
+            return transform;
+        }
+
+        [Fact]
+        public void CompressedStreamRoundTripAndSeek()
+        {
+            byte[] data = new byte[8000];
+            for (int i = 0; i < 5000; i++)
+            {
+                data[i] = (byte)"compressible text "[i % 18];
+            }
+            new Random(1).NextBytes(new Span<byte>(data, 5000, 3000));
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            CompressionTransform transform = DefineCompressedSpace(root, 1024);
+            Assert.Throws<InvalidOperationException>(() => new StreamInfo(root, "z").Create("compressed"));
+            transform.MakeReady();
+            Assert.Throws<InvalidOperationException>(() => transform.BlockSize = 2048);
+            Assert.Throws<ArgumentException>(() => new StreamInfo(root, "y").Create("none"));
+            using (Stream stream = new StreamInfo(root, "z").Create("compressed"))
+            {
+                stream.Write(data, 0, data.Length);
+            }
+            root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.Read);
+            StreamInfo info = new StreamInfo(root, "z");
+            Assert.InRange(info.Length, 3000, 6000);
+            transform = (CompressionTransform)root.GetDataSpaceManager().GetTransformFromName("zip");
+            Assert.Equal(1024, transform.BlockSize);
+            Assert.Throws<InvalidOperationException>(() => transform.BlockSize = 2048);
+            using (Stream stream = info.Open(FileMode.Open))
+            {
+                Assert.Equal(data.Length, stream.Length);
+                byte[] back = new byte[data.Length];
+                Assert.Equal(data.Length, stream.Read(back, 0, back.Length));
+                Assert.Equal(data, back);
+                stream.Seek(4500, SeekOrigin.Begin);
+                byte[] middle = new byte[1000];
+                Assert.Equal(1000, stream.Read(middle, 0, 1000));
+                Assert.Equal(new ArraySegment<byte>(data, 4500, 1000).ToArray(), middle);
+            }
+            root.Close();
+        }
+
+        [Fact]
+        public void ZeroBlockSizeRefused()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            DefineCompressedSpace(root, 0).MakeReady();
+            ArgumentException refusal = Assert.Throws<ArgumentException>(() => new StreamInfo(root, "z").Create("compressed"));
+            Assert.Equal("blockSize", refusal.ParamName);
+            Assert.StartsWith(System.Windows.SR.Get(System.Windows.SRID.BlockSizeLEQZero), refusal.Message);
+            root.Close();
+        }
     }
 }

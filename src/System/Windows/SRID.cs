@@ -65,6 +65,8 @@ namespace System.Windows
         public static SRID InvalidNestedContainerScheme { get { return new SRID("InvalidNestedContainerScheme"); } }
         public static SRID InvalidPropertyValue { get { return new SRID("InvalidPropertyValue"); } }
         public static SRID InvalidTableType { get { return new SRID("InvalidTableType"); } }
+        public static SRID LabelInUse { get { return new SRID("LabelInUse"); } }
+        public static SRID LabelUndefined { get { return new SRID("LabelUndefined"); } }
         public static SRID LengthLEQZero { get { return new SRID("LengthLEQZero"); } }
         public static SRID LengthNotSupported { get { return new SRID("LengthNotSupported"); } }
         public static SRID LocalValueEnumerationOutOfBounds { get { return new SRID("LocalValueEnumerationOutOfBounds"); } }
@@ -131,6 +133,7 @@ namespace System.Windows
         public static SRID UnknownSignatureHandlerType { get { return new SRID("UnknownSignatureHandlerType"); } }
         public static SRID UnknownStartStreamFormat { get { return new SRID("UnknownStartStreamFormat"); } }
         public static SRID UnknownSubComponentRangeType { get { return new SRID("UnknownSubComponentRangeType"); } }
+        public static SRID UnknownTransform { get { return new SRID("UnknownTransform"); } }
         public static SRID UriShouldBeAbsolute { get { return new SRID("UriShouldBeAbsolute"); } }
         public static SRID VersionNumberComponentNegative { get { return new SRID("VersionNumberComponentNegative"); } }
         public static SRID WriteBufferTooSmall { get { return new SRID("WriteBufferTooSmall"); } }

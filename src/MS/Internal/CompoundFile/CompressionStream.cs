@@ -56,17 +56,17 @@ namespace MS.Internal.CompoundFile
 
             if (blockSize <= 0)
             {
-                throw new ArgumentException("blockSize", SR.Get(SRID.BlockSizeLEQZero));
+                throw new ArgumentException(SR.Get(SRID.BlockSizeLEQZero), "blockSize");
             }
 
             if (tableSize < 0)
             {
-                throw new ArgumentException("tableSize", SR.Get(SRID.TableSizeNegative));
+                throw new ArgumentException(SR.Get(SRID.TableSizeNegative), "tableSize");
             }
 
             if (cacheSize <= 0)
             {
-                throw new ArgumentException("cacheSize", SR.Get(SRID.CacheSizeLEQZero));
+                throw new ArgumentException(SR.Get(SRID.CacheSizeLEQZero), "cacheSize");
             }
             _disposed = false;
 

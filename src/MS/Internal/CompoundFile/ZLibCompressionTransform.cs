@@ -36,13 +36,13 @@ namespace MS.Internal.CompoundFile
 
             switch (ret)
             {
-                case UnsafeNativeMethods.ZLib.Z_OK:
+                case (int)UnsafeNativeMethods.ZLib.ErrorCodes.Success:
                     destEntry.UsedBytes = (int)outputBufferSize;
                     destEntry.Transformed = true;
                     break;
                 // Storing the raw bytes with Transformed set to false lets Decode copy them back
                 // instead of decompressing.
-                case UnsafeNativeMethods.ZLib.Z_BUF_ERROR:
+                case (int)UnsafeNativeMethods.ZLib.ErrorCodes.BufError:
                     //means that the source buffer was too small to compress
                     //so just use the previous buffer
                     Array.Copy(entry.Buffer, destEntry.Buffer, entry.UsedBytes);
@@ -79,7 +79,7 @@ namespace MS.Internal.CompoundFile
 
                     // Unlike Encode, decoding has no fallback, so any status other than Z_OK
                     // throws.
-                    if (ret != UnsafeNativeMethods.ZLib.Z_OK)
+                    if (ret != (int)UnsafeNativeMethods.ZLib.ErrorCodes.Success)
                     {
                         throw new SerializationException(SR.Get(SRID.ZLibDecompressionError, ret));
                     }

@@ -16,7 +16,6 @@ using System.Collections;
 using System.Runtime.Serialization;
 using System.Windows;
 
-using MS.Internal.IO.Packaging;
 using MS.Internal.CompoundFile;
 
 namespace System.IO.CompoundFile

@@ -12,6 +12,7 @@ namespace System.IO.CompoundFile
     public class StorageRoot : StorageInfo, IDisposable
     {
         private FileAccess _openAccess;
+        private DataSpaceManager _dataSpaceManager;
 
         private StorageRoot(Native.SecuritySuppressedIStorage storage, FileAccess access)
             : base(storage)
@@ -57,6 +58,17 @@ namespace System.IO.CompoundFile
         public FileAccess OpenAccess
         {
             get { return _openAccess; }
+        }
+
+        public DataSpaceManager GetDataSpaceManager()
+        {
+            if (_dataSpaceManager == null)
+            {
+                // Set before loading, so the streams the manager reads find it with no data spaces yet.
+                _dataSpaceManager = new DataSpaceManager(this);
+                _dataSpaceManager.Load();
+            }
+            return _dataSpaceManager;
         }
 
         public void Flush()

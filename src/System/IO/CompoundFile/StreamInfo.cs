@@ -3,7 +3,8 @@
  * Its state lives in a StreamInfoCore that the storage keeps per child name; its MIME type and
  * metadata are kept by the storage's MimeTypeTable and metadata manager. Each Open hands out
  * a StreamStream with its own position over the shared IStream; a stream opened for reading only,
- * or in a root opened for reading only, refuses writes.
+ * or in a root opened for reading only, refuses writes. A stream made in a data space is opened
+ * through the data space's transforms.
  */
 namespace System.IO.CompoundFile
 {
@@ -95,6 +96,13 @@ namespace System.IO.CompoundFile
 
         public Stream Create()
         {
+            return Create(null);
+        }
+
+        // Makes the stream anew in the data space with the given label, or in none.
+        public Stream Create(string dataSpaceLabel)
+        {
+            parentStorage.Root.GetDataSpaceManager().SetDataSpace(FullName, dataSpaceLabel);
             return Open(FileMode.Create, FileAccess.ReadWrite);
         }
 
@@ -130,7 +138,12 @@ namespace System.IO.CompoundFile
                     parentStorage.NameMapChanged(Name, core.streamNameInternal, false);
                 }
             }
-            StreamStream stream = new StreamStream(core, access);
+            Stream stream = new StreamStream(core, access);
+            core.dataSpaceLabel = parentStorage.Root.GetDataSpaceManager().DataSpaceOf(FullName);
+            if (core.dataSpaceLabel != null)
+            {
+                stream = parentStorage.Root.GetDataSpaceManager().GetTransformedStream(stream, core.dataSpaceLabel);
+            }
             if (mode == FileMode.Truncate)
             {
                 stream.SetLength(0);
@@ -148,6 +161,7 @@ namespace System.IO.CompoundFile
             {
                 parentStorage.SafeIStorage.DestroyElement(core.streamNameInternal);
                 core.securitySuppressedIStream = null;
+                parentStorage.Root.GetDataSpaceManager().SetDataSpace(FullName, null);
                 parentStorage.NameMapChanged(Name, core.streamNameInternal, true);
             }
         }
