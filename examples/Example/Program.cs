@@ -185,6 +185,15 @@ namespace Example
             }
             Console.WriteLine("read back equal: " + data.AsSpan().SequenceEqual(back));
             root.Close();
+
+            // Rights management: the client grants nothing here, so protected content is refused.
+            root = StorageRoot.Open(path, FileMode.Open, FileAccess.ReadWrite);
+            dataSpaces = root.GetDataSpaceManager();
+            dataSpaces.DefineTransform(DataSpaceManager.RightsManagementEncryptionTransformIdentifier, "rm");
+            dataSpaces.DefineDataSpace(new string[] { "rm" }, "protected");
+            try { new StreamInfo(root, "Secret").Create("protected"); }
+            catch (InvalidOperationException e) { Console.WriteLine("protected stream: " + e.GetType().Name + ": " + e.Message); }
+            root.Close();
         }
     }
 

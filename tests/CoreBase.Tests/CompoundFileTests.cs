@@ -281,5 +281,20 @@ namespace CoreBase.Tests
             Assert.StartsWith(System.Windows.SR.Get(System.Windows.SRID.BlockSizeLEQZero), refusal.Message);
             root.Close();
         }
+
+        [Fact]
+        public void ProtectedDataSpaceWithoutGrantRefused()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            DataSpaceManager dataSpaces = root.GetDataSpaceManager();
+            dataSpaces.DefineTransform(DataSpaceManager.RightsManagementEncryptionTransformIdentifier, "rm");
+            dataSpaces.DefineDataSpace(new[] { "rm" }, "protected");
+            RightsManagementEncryptionTransform transform = (RightsManagementEncryptionTransform)dataSpaces.GetTransformFromName("rm");
+            transform.UseLicense = new System.Security.RightsManagement.UseLicense("license");
+            Assert.Throws<ArgumentNullException>(() => transform.AddCommittedGrant(null));
+            Assert.False(transform.IsReady);
+            Assert.Throws<InvalidOperationException>(() => new StreamInfo(root, "secret").Create("protected"));
+            root.Close();
+        }
     }
 }

@@ -74,6 +74,10 @@ namespace System.IO.CompoundFile
                 {
                     transform = new CompressionTransform(environment);
                 }
+                else
+                {
+                    transform = new RightsManagementEncryptionTransform(environment);
+                }
                 _transforms[transformLabel] = transform;
             }
             return transform;
