@@ -23,6 +23,7 @@ namespace Example
             RunCompoundFile();
             RunNamesTypesAndMetadata();
             RunCompression();
+            RunReferences();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -194,6 +195,32 @@ namespace Example
             try { new StreamInfo(root, "Secret").Create("protected"); }
             catch (InvalidOperationException e) { Console.WriteLine("protected stream: " + e.GetType().Name + ": " + e.Message); }
             root.Close();
+        }
+
+        static void RunReferences()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "corebase-example-references.cfb");
+            StorageRoot root = StorageRoot.Open(path, FileMode.Create, FileAccess.ReadWrite);
+            using (StreamWriter writer = new StreamWriter(new StreamInfo(root, "Docs\\Text").Create()))
+            {
+                writer.Write("0123456789ABCDEF");
+            }
+            MemoryStream saved = new MemoryStream();
+            CompoundFileReference.Save(new CompoundFileByteRangeReference("Docs\\Text", 5, 5), saved);
+            saved.Position = 0;
+            int bytesRead;
+            CompoundFileReference range = CompoundFileReference.LoadSingleReference(saved, out bytesRead);
+            using (StreamReader reader = new StreamReader(range.ResolveReference(root)))
+            {
+                Console.WriteLine("bytes 5 to 9 of " + range.FullName + ": " + reader.ReadToEnd());
+            }
+            Console.WriteLine("exists: " + new CompoundFileStreamReference("Docs", "Text").Exists(root)
+                + ", missing exists: " + new CompoundFileStreamReference("Docs", "Missing").Exists(root));
+            root.Close();
+
+            CompoundFileUri uri = CompoundFileUri.CreateFromStreamPath(new Uri("http://example.org/files/a.cfb"), "Docs\\Text");
+            CompoundFileUri parsed = CompoundFileUri.CreateFromAbsoluteUri(new Uri(uri.ToString()));
+            Console.WriteLine("uri: " + uri + " -> container " + parsed.ContainerReference + ", stream " + parsed.StreamPath);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.IO.CompoundFile;
 using MS.Internal.CompoundFile;
 using Xunit;
@@ -295,6 +296,105 @@ namespace CoreBase.Tests
             Assert.False(transform.IsReady);
             Assert.Throws<InvalidOperationException>(() => new StreamInfo(root, "secret").Create("protected"));
             root.Close();
+        }
+
+        [Fact]
+        public void ReferencesSaveAndLoadBack()
+        {
+            CompoundFileReference[] references =
+            {
+                new CompoundFileStorageReference("A\\B"),
+                new CompoundFileStreamReference("A", "s"),
+                new CompoundFileByteRangeReference("A\\s", 5, 10),
+                new CompoundFileIndexReference("list", 2),
+            };
+            MemoryStream memory = new MemoryStream();
+            int written = 0;
+            foreach (CompoundFileReference reference in references)
+            {
+                written += CompoundFileReference.Save(reference, memory);
+            }
+            Assert.Equal(memory.Length, written);
+            Assert.Equal(written, references.Sum(r => CompoundFileReference.Save(r, null)));
+            memory.Position = 0;
+            int read;
+            Assert.Equal(references[0], CompoundFileReference.Load(memory, out read)[0]);
+            int total = read;
+            for (int i = 1; i < references.Length; i++)
+            {
+                CompoundFileReference back = CompoundFileReference.LoadSingleReference(memory, out read);
+                Assert.Equal(references[i], back);
+                Assert.Equal(references[i].GetType(), back.GetType());
+                total += read;
+            }
+            Assert.Equal(written, total);
+            Assert.Equal(new CompoundFileStreamReference("a\\S"), references[1]);
+        }
+
+        [Fact]
+        public void ReferencesResolveToTheirPart()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            Write(new StreamInfo(root, "A\\s"), "0123456789ABCDEF");
+            using (Stream stream = new StreamInfo(root, "list").Create())
+            {
+                BinaryWriter writer = new BinaryWriter(stream);
+                writer.Write(8);
+                writer.Write(2);
+                writer.Write(6);
+                writer.Write((short)7);
+                writer.Write(5);
+                writer.Write((byte)9);
+            }
+            CompoundFileByteRangeReference range = new CompoundFileByteRangeReference("A\\s", 5, 5);
+            using (StreamReader reader = new StreamReader(range.ResolveReference(root)))
+            {
+                Assert.Equal("56789", reader.ReadToEnd());
+            }
+            Assert.Throws<NotSupportedException>(() => range.ResolveReference(root).Seek(0, SeekOrigin.Begin));
+            Assert.True(range.Exists(root));
+            Assert.False(new CompoundFileByteRangeReference("A\\s", 12, 5).Exists(root));
+            Assert.False(new CompoundFileByteRangeReference("A\\missing", 0, 1).Exists(root));
+            Assert.False(new CompoundFileStreamReference("A\\missing").Exists(root));
+            Assert.True(new CompoundFileStorageReference("A").Exists(root));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new SubStreamByteRangeReferenceStream(new MemoryStream(new byte[4]), 2, 3));
+
+            CompoundFileIndexReference index = new CompoundFileIndexReference("list", 1);
+            Assert.True(index.Exists(root));
+            Assert.False(new CompoundFileIndexReference("list", 2).Exists(root));
+            byte[] entry = new byte[10];
+            Assert.Equal(5, index.ResolveReference(root).Read(entry, 0, 10));
+            Assert.Equal(new byte[] { 5, 0, 0, 0, 9 }, entry.Take(5).ToArray());
+            root.Close();
+        }
+
+        [Fact]
+        public void ReferenceCollectionAddAndRemove()
+        {
+            CompoundFileReferenceCollection collection = new CompoundFileReferenceCollection();
+            collection.Add(new CompoundFileStreamReference("A\\s"));
+            collection.Add(null);
+            Assert.Throws<ArrayTypeMismatchException>(() => collection.Add("A\\s"));
+            collection.Remove(new CompoundFileStreamReference("a\\S"));
+            Assert.Single(collection);
+            Assert.Null(collection[0]);
+            CompoundFileReferenceCollection readOnly = new CompoundFileReferenceCollection(new CompoundFileReference[] { new CompoundFileStorageReference("A") }, true);
+            Assert.Throws<NotSupportedException>(() => readOnly.RemoveAt(0));
+            readOnly.Invalidate();
+            Assert.Throws<InvalidOperationException>(() => readOnly.Count);
+        }
+
+        [Fact]
+        public void CompoundFileUriBuildAndParse()
+        {
+            Uri file = new Uri("http://host/dir/a.cfb");
+            CompoundFileUri built = CompoundFileUri.CreateFromStreamPath(file, "Docs\\Second");
+            Assert.Equal(CompoundFileUri.UriSchemeContainer, built.Scheme);
+            CompoundFileUri parsed = CompoundFileUri.CreateFromAbsoluteUri(new Uri(built.ToString()));
+            Assert.Equal("Docs\\Second", parsed.StreamPath);
+            Assert.Equal(file, parsed.ContainerReference);
+            Assert.Throws<ArgumentException>(() => CompoundFileUri.CreateFromStreamPath(new Uri("a", UriKind.Relative), "s"));
+            Assert.Throws<ArgumentException>(() => CompoundFileUri.CreateFromAbsoluteUri(new Uri(CompoundFileUri.UriSchemeContainer + "://x/y")));
         }
     }
 }

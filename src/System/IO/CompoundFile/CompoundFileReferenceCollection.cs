@@ -9,6 +9,9 @@
  */
 namespace System.IO.CompoundFile
 {
+    using System.Windows;
+    using MS.Internal.CompoundFile;
+
     /// <summary>
     ///     CompoundFileReferenceCollection
     /// </summary>
