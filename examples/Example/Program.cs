@@ -24,6 +24,7 @@ namespace Example
             RunNamesTypesAndMetadata();
             RunCompression();
             RunReferences();
+            RunRenditions();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -221,6 +222,40 @@ namespace Example
             CompoundFileUri uri = CompoundFileUri.CreateFromStreamPath(new Uri("http://example.org/files/a.cfb"), "Docs\\Text");
             CompoundFileUri parsed = CompoundFileUri.CreateFromAbsoluteUri(new Uri(uri.ToString()));
             Console.WriteLine("uri: " + uri + " -> container " + parsed.ContainerReference + ", stream " + parsed.StreamPath);
+        }
+
+        static void RunRenditions()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "corebase-example-renditions.cfb");
+            StorageRoot root = StorageRoot.Open(path, FileMode.Create, FileAccess.ReadWrite);
+            RenditionManager manager = new RenditionManager(root);
+            foreach (string id in new string[] { "Print", "Screen" })
+            {
+                RenditionInfo rendition = manager.CreateRendition(id);
+                rendition.MimeType = "application/x-" + id.ToLowerInvariant();
+                rendition.AddStartStream(new StreamInfo(root, id + "\\Start"));
+                rendition.AddReference(new StreamInfo(root, id + "\\Pages"));
+            }
+            try { manager.Renditions[0].AddStartStream(new StreamInfo(root, "Other")); }
+            catch (InvalidOperationException e) { Console.WriteLine("second start stream: " + e.GetType().Name + ": " + e.Message); }
+            manager.Write(root);
+            root.Close();
+
+            root = StorageRoot.Open(path, FileMode.Open, FileAccess.ReadWrite);
+            manager = new RenditionManager(root);
+            foreach (RenditionInfo rendition in manager.Renditions)
+            {
+                List<string> streams = new List<string>();
+                foreach (CompoundFileReference reference in rendition.RenditionCompoundFileReferences)
+                {
+                    streams.Add(reference.FullName);
+                }
+                Console.WriteLine("rendition " + rendition.ID + " (" + rendition.MimeType + "), start " + rendition.GetStartStreamPath() + ", streams " + string.Join(", ", streams));
+            }
+            manager.RemoveRendition("Print", false);
+            manager.Write(root);
+            Console.WriteLine("renditions left: " + manager.Renditions.Count);
+            root.Close();
         }
     }
 

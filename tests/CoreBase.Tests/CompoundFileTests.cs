@@ -396,5 +396,71 @@ namespace CoreBase.Tests
             Assert.Throws<ArgumentException>(() => CompoundFileUri.CreateFromStreamPath(new Uri("a", UriKind.Relative), "s"));
             Assert.Throws<ArgumentException>(() => CompoundFileUri.CreateFromAbsoluteUri(new Uri(CompoundFileUri.UriSchemeContainer + "://x/y")));
         }
+
+        [Fact]
+        public void RenditionsWrittenReadBackAndRemoved()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            RenditionManager manager = new RenditionManager(root);
+            Assert.Empty(manager.Renditions);
+            foreach (string id in new[] { "print", "screen" })
+            {
+                RenditionInfo rendition = manager.CreateRendition(id);
+                rendition.MimeType = "text/" + id;
+                rendition.Name = id == "screen" ? "screen copy" : null;
+                rendition.AddStartStream(new StreamInfo(root, "R\\" + id));
+                rendition.AddReference(new StorageInfo(root, "Images"));
+                Assert.Throws<InvalidOperationException>(() => rendition.AddStartStream(new StreamInfo(root, "other")));
+            }
+            Assert.Throws<ArgumentException>(() => manager.CreateRendition("print"));
+            manager.Write(root);
+            root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.ReadWrite);
+            manager = new RenditionManager(root);
+            RenditionInfoCollection renditions = manager.Renditions;
+            Assert.Equal(2, renditions.Count);
+            Assert.Equal("screen", renditions[1].ID);
+            Assert.Equal("text/screen", renditions[1].MimeType);
+            Assert.Equal("screen copy", renditions[1].Name);
+            Assert.Equal("R\\screen", renditions[1].GetStartStreamPath());
+            Assert.Contains(new CompoundFileStorageReference("Images"), renditions[1].RenditionCompoundFileReferences.Cast<object>());
+            manager.RemoveRendition("print", false);
+            Assert.Throws<InvalidOperationException>(() => renditions.Count);
+            Assert.Single(manager.Renditions);
+            manager.Write(root);
+            Assert.Single(new RenditionManager(root).Renditions);
+            Assert.Equal(1, manager.RemoveAllRenditions(false));
+            manager.Write(root);
+            Assert.Empty(new RenditionManager(root).Renditions);
+            root.Close();
+        }
+
+        public class ListHost
+        {
+            public StorageRoot Root;
+            public MemoryStream Saved;
+
+            public StreamInfo GetContainerStreamInfo(string path) { return new StreamInfo(Root, path); }
+
+            public void AddContainerStream(string path, MemoryStream list) { Saved = list; }
+        }
+
+        [Fact]
+        public void RenditionListReadFromXml()
+        {
+            ListHost host = new ListHost { Root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite) };
+            new RenditionManager().OnRenditionListTag(host,
+                "<RenditionList><Rendition RenditionID='a' MIMEType='text/plain' Description='A'>"
+                + "<File RelPath='Docs\\a' StartStream='True'/><File RelPath='Docs\\b'/></Rendition></RenditionList>");
+            RenditionInfoCollection renditions = new RenditionManager(host.Saved).Renditions;
+            Assert.Equal("A", renditions[0].Name);
+            Assert.Equal("Docs\\a", renditions[0].GetStartStreamPath());
+            Assert.Equal(2, renditions[0].RenditionCompoundFileReferences.Count);
+            Assert.Throws<InvalidOperationException>(() => new RenditionManager().OnRenditionListTag(host,
+                "<RenditionList><Rendition RenditionID='a' MIMEType='text/plain'>"
+                + "<File RelPath='a' StartStream='True'/><File RelPath='b' StartStream='True'/></Rendition></RenditionList>"));
+            host.Root.Close();
+        }
     }
 }

@@ -23,10 +23,10 @@ namespace MS.Internal.CompoundFile
         }
 
         // Returns the bytes the string takes, prefix and padding included; a null writer only
-        // measures.
+        // measures. A null string is written as an empty one.
         internal static int WriteByteLengthPrefixedDWordPaddedUnicodeString(BinaryWriter writer, string outputString)
         {
-            byte[] characters = Encoding.Unicode.GetBytes(outputString);
+            byte[] characters = Encoding.Unicode.GetBytes(outputString ?? String.Empty);
             int padding = PaddingFor(characters.Length);
             if (writer != null)
             {

@@ -402,7 +402,7 @@ namespace System.IO.CompoundFile
             if (renditionList == null)
                 return null;
             
-            IEnumerator listEnum = renditionList.GetEnumerator();
+            IEnumerator listEnum = ((IEnumerable)renditionList).GetEnumerator();
             ArrayList rendInfoList = new ArrayList();
         
             while(listEnum.MoveNext())

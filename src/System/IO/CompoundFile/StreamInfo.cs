@@ -48,6 +48,12 @@ namespace System.IO.CompoundFile
             get { return parentStorage.FullName.Length == 0 ? Name : parentStorage.FullName + "\\" + Name; }
         }
 
+        // The full name of the storage that holds the stream.
+        public string StorageName
+        {
+            get { return parentStorage.FullName; }
+        }
+
         public StorageInfo Storage
         {
             get { return parentStorage; }
