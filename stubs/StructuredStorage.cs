@@ -2,7 +2,9 @@
  * REPLACEMENT for the operating system's structured-storage engine, which this platform lacks. It
  * implements the entry points and interfaces that MS.Internal.CompoundFile.Native declares over
  * the OpenMcdf package, which reads and writes real compound files: on a path, or on an
- * ILockBytes through a stream that forwards to it. A property set is kept in a stream of the file
+ * ILockBytes through a stream that forwards to it. Storages and streams are reopened from the root
+ * on each call, since the engine's cached directory entries go stale when a sibling changes
+ * through another handle. A property set is kept in a stream of the file
  * as a count and name/value string pairs. Only the members the library calls are here.
  */
 using System;
@@ -55,73 +57,87 @@ namespace MS.Internal.CompoundFile
             return statstg;
         }
 
+        // Named by its parent and name, and opened afresh from the root on each call, so no
+        // directory entry the engine caches goes stale while the storage's elements change.
         private sealed class StorageOnMcdf : SecuritySuppressedIStorage
         {
-            private readonly Storage _storage;
+            private readonly RootStorage _root;
+            private readonly StorageOnMcdf _parent;
+            private readonly string _name;
 
-            internal StorageOnMcdf(Storage storage)
+            internal StorageOnMcdf(RootStorage root)
             {
-                _storage = storage;
+                _root = root;
+            }
+
+            private StorageOnMcdf(StorageOnMcdf parent, string name)
+            {
+                _parent = parent;
+                _name = name;
+            }
+
+            internal Storage Current
+            {
+                get { return _parent == null ? _root : _parent.Current.OpenStorage(_name); }
             }
 
             public void CreateStream(string pwcsName, int grfMode, int reserved1, int reserved2, out SecuritySuppressedIStream ppstm)
             {
-                if ((grfMode & STGM_CREATE) != 0 && _storage.ContainsEntry(pwcsName))
+                if ((grfMode & STGM_CREATE) != 0 && Current.ContainsEntry(pwcsName))
                 {
-                    _storage.Delete(pwcsName);
+                    Current.Delete(pwcsName);
                 }
-                _storage.CreateStream(pwcsName).Dispose();
-                ppstm = new StreamOnMcdf(_storage, pwcsName);
+                Current.CreateStream(pwcsName).Dispose();
+                ppstm = new StreamOnMcdf(this, pwcsName);
             }
 
             public int OpenStream(string pwcsName, IntPtr reserved1, int grfMode, int reserved2, out SecuritySuppressedIStream ppstm)
             {
                 EntryInfo entry;
-                ppstm = _storage.TryGetEntryInfo(pwcsName, out entry) && entry.Type == EntryType.Stream ? new StreamOnMcdf(_storage, pwcsName) : null;
+                ppstm = Current.TryGetEntryInfo(pwcsName, out entry) && entry.Type == EntryType.Stream ? new StreamOnMcdf(this, pwcsName) : null;
                 return ppstm == null ? STG_E_FILENOTFOUND : S_OK;
             }
 
             public void CreateStorage(string pwcsName, int grfMode, int reserved1, int reserved2, out SecuritySuppressedIStorage ppstg)
             {
-                if ((grfMode & STGM_CREATE) != 0 && _storage.ContainsEntry(pwcsName))
+                if ((grfMode & STGM_CREATE) != 0 && Current.ContainsEntry(pwcsName))
                 {
-                    _storage.Delete(pwcsName);
+                    Current.Delete(pwcsName);
                 }
-                ppstg = new StorageOnMcdf(_storage.CreateStorage(pwcsName));
+                Current.CreateStorage(pwcsName);
+                ppstg = new StorageOnMcdf(this, pwcsName);
             }
 
             public int OpenStorage(string pwcsName, SecuritySuppressedIStorage pstgPriority, int grfMode, IntPtr snbExclude, int reserved, out SecuritySuppressedIStorage ppstg)
             {
-                Storage storage;
-                ppstg = _storage.TryOpenStorage(pwcsName, out storage) ? new StorageOnMcdf(storage) : null;
+                EntryInfo entry;
+                ppstg = Current.TryGetEntryInfo(pwcsName, out entry) && entry.Type == EntryType.Storage ? new StorageOnMcdf(this, pwcsName) : null;
                 return ppstg == null ? STG_E_FILENOTFOUND : S_OK;
             }
 
             public void Commit(int grfCommitFlags)
             {
-                RootStorage root = _storage as RootStorage;
-                if (root != null && root.CanWrite)
+                if (_parent == null && _root.CanWrite)
                 {
-                    root.Flush(false);
+                    _root.Flush(false);
                 }
             }
 
             public void EnumElements(int reserved1, IntPtr reserved2, int reserved3, out IEnumSTATSTG ppenum)
             {
-                ppenum = new EntryEnumerator(_storage.EnumerateEntries().GetEnumerator());
+                ppenum = new EntryEnumerator(Current.EnumerateEntries().GetEnumerator());
             }
 
             public void DestroyElement(string pwcsName)
             {
-                _storage.Delete(pwcsName);
+                Current.Delete(pwcsName);
             }
 
             public void Release()
             {
-                RootStorage root = _storage as RootStorage;
-                if (root != null)
+                if (_parent == null)
                 {
-                    root.Dispose();
+                    _root.Dispose();
                 }
             }
         }
@@ -130,11 +146,11 @@ namespace MS.Internal.CompoundFile
         // never goes stale while other elements of the storage change.
         private sealed class StreamOnMcdf : SecuritySuppressedIStream
         {
-            private readonly Storage _storage;
+            private readonly StorageOnMcdf _storage;
             private readonly string _name;
             private long _position;
 
-            internal StreamOnMcdf(Storage storage, string name)
+            internal StreamOnMcdf(StorageOnMcdf storage, string name)
             {
                 _storage = storage;
                 _name = name;
@@ -142,7 +158,7 @@ namespace MS.Internal.CompoundFile
 
             public void Read(byte[] pv, int cb, out int pcbRead)
             {
-                using (CfbStream stream = _storage.OpenStream(_name))
+                using (CfbStream stream = _storage.Current.OpenStream(_name))
                 {
                     stream.Position = _position;
                     pcbRead = stream.Read(pv, 0, cb);
@@ -152,7 +168,7 @@ namespace MS.Internal.CompoundFile
 
             public void Write(byte[] pv, int cb, out int pcbWritten)
             {
-                using (CfbStream stream = _storage.OpenStream(_name))
+                using (CfbStream stream = _storage.Current.OpenStream(_name))
                 {
                     stream.Position = _position;
                     stream.Write(pv, 0, cb);
@@ -171,7 +187,7 @@ namespace MS.Internal.CompoundFile
 
             public void SetSize(long libNewSize)
             {
-                using (CfbStream stream = _storage.OpenStream(_name))
+                using (CfbStream stream = _storage.Current.OpenStream(_name))
                 {
                     stream.SetLength(libNewSize);
                 }
@@ -184,7 +200,7 @@ namespace MS.Internal.CompoundFile
             public void Stat(out STATSTG pstatstg, int grfStatFlag)
             {
                 EntryInfo entry;
-                _storage.TryGetEntryInfo(_name, out entry);
+                _storage.Current.TryGetEntryInfo(_name, out entry);
                 pstatstg = StatOf(entry);
             }
 

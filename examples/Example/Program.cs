@@ -5,6 +5,8 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.IO.CompoundFile;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
@@ -25,6 +27,7 @@ namespace Example
             RunCompression();
             RunReferences();
             RunRenditions();
+            RunSignatures();
         }
 
         // A context, drained by the host's own dispatcher.
@@ -256,6 +259,63 @@ namespace Example
             manager.Write(root);
             Console.WriteLine("renditions left: " + manager.Renditions.Count);
             root.Close();
+        }
+
+        static void RunSignatures()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "corebase-example-signed.cfb");
+            CertificateRequest request = new CertificateRequest("CN=Example Signer " + Guid.NewGuid(), RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, false));
+            X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            // The signer's key is looked up in the user's personal store among certificates that
+            // validate, so the self-signed certificate is also trusted as a root while signing.
+            foreach (string storeName in new string[] { "My", "Root" })
+            {
+                using (X509Store store = new X509Store(storeName, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(certificate);
+                }
+            }
+
+            StorageRoot root = StorageRoot.Open(path, FileMode.Create, FileAccess.ReadWrite);
+            foreach (string name in new string[] { "First", "Second" })
+            {
+                using (StreamWriter writer = new StreamWriter(new StreamInfo(root, name).Create()))
+                {
+                    writer.Write("text of " + name);
+                }
+            }
+            DigitalSignatureManager signatures = new DigitalSignatureManager(root);
+            signatures.Sign(DigitalSignatureManager.DigitalSignatureProcessor.Xml,
+                new CompoundFileReference[] { new CompoundFileStreamReference("First"), new CompoundFileStreamReference("Second") },
+                certificate, null, false, IntPtr.Zero);
+            root.Close();
+
+            root = StorageRoot.Open(path, FileMode.Open, FileAccess.ReadWrite);
+            signatures = new DigitalSignatureManager(root);
+            Console.WriteLine("signed: " + signatures.IsSigned() + ", verify: " + signatures.VerifySignatures(null, true));
+            using (StreamWriter writer = new StreamWriter(new StreamInfo(root, "Second").Create()))
+            {
+                writer.Write("changed text");
+            }
+            new DigitalSignatureManager(root).VerifySignatures(delegate(DigitalSignature invalid, DigitalSignature.VerifyResult result)
+            {
+                Console.WriteLine("invalid signature " + invalid.Identifier + ": " + result);
+                return true;
+            }, true);
+            signatures.RemoveAllSignatures();
+            Console.WriteLine("signed after removing all: " + new DigitalSignatureManager(root).IsSigned());
+            root.Close();
+
+            foreach (string storeName in new string[] { "My", "Root" })
+            {
+                using (X509Store store = new X509Store(storeName, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Remove(certificate);
+                }
+            }
         }
     }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.IO.CompoundFile;
 using MS.Internal.CompoundFile;
 using Xunit;
@@ -461,6 +463,68 @@ namespace CoreBase.Tests
                 "<RenditionList><Rendition RenditionID='a' MIMEType='text/plain'>"
                 + "<File RelPath='a' StartStream='True'/><File RelPath='b' StartStream='True'/></Rendition></RenditionList>"));
             host.Root.Close();
+        }
+
+        static X509Certificate2 SelfSignedCertificate()
+        {
+            CertificateRequest request = new CertificateRequest("CN=Signer " + Guid.NewGuid(), RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, false));
+            return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        }
+
+        // The signature processor looks the signer's key up in the user's personal store, among
+        // the certificates that validate; the self-signed certificate is trusted as a root for that.
+        static void Install(X509Certificate2 certificate, bool add)
+        {
+            foreach (string name in new[] { "My", "Root" })
+            {
+                using (X509Store store = new X509Store(name, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    if (add) store.Add(certificate); else store.Remove(certificate);
+                }
+            }
+        }
+
+        [Fact]
+        public void SignaturesSignVerifyAndRemove()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            Write(new StreamInfo(root, "a"), "first");
+            Write(new StreamInfo(root, "b"), "second");
+            X509Certificate2 certificate = SelfSignedCertificate();
+            Install(certificate, true);
+            DigitalSignatureManager manager = new DigitalSignatureManager(root);
+            Assert.False(manager.IsSigned());
+            Assert.True(manager.Sign(DigitalSignatureManager.DigitalSignatureProcessor.Xml,
+                new CompoundFileReference[] { new CompoundFileStreamReference("a"), new CompoundFileStreamReference("b") }, certificate, null, false, IntPtr.Zero));
+            Assert.True(manager.Sign(DigitalSignatureManager.DigitalSignatureProcessor.Xml, new CompoundFileStreamReference("a"), certificate, null, false, IntPtr.Zero));
+            root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.ReadWrite);
+            manager = new DigitalSignatureManager(root);
+            Assert.True(manager.IsSigned());
+            Assert.Equal(2, manager.SignatureCount);
+            Assert.Equal(DigitalSignature.VerifyResult.Success, manager.VerifySignatures(null, true));
+            string identifier = manager.Signatures[0].Identifier;
+            DigitalSignature signature = manager.GetSignature(identifier);
+            Assert.Equal(certificate.RawData, signature.GetSigner());
+            Assert.Equal(certificate.Thumbprint, signature.GetX509Certificate().Thumbprint);
+
+            Write(new StreamInfo(root, "b"), "changed");
+            List<string> invalid = new List<string>();
+            Assert.Equal(DigitalSignature.VerifyResult.InvalidSignature, new DigitalSignatureManager(root).VerifySignatures(
+                delegate(DigitalSignature bad, DigitalSignature.VerifyResult result) { invalid.Add(bad.References.Count + " " + result); return true; }, true));
+            Assert.Equal(new List<string> { "3 InvalidSignature" }, invalid);
+
+            manager = new DigitalSignatureManager(root);
+            manager.RemoveSignature(manager.Signatures.Cast<DigitalSignature>().First(s => s.References.Count == 3).Identifier);
+            Assert.Equal(DigitalSignature.VerifyResult.Success, new DigitalSignatureManager(root).VerifySignatures(null, true));
+            Assert.Throws<InvalidOperationException>(() => manager.RemoveSignature(Guid.NewGuid().ToString()));
+            manager.RemoveAllSignatures();
+            Assert.False(new DigitalSignatureManager(root).IsSigned());
+            root.Close();
+            Install(certificate, false);
         }
     }
 }

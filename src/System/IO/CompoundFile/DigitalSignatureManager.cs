@@ -371,7 +371,7 @@ namespace System.IO.CompoundFile
                             // substring maps to the Xml processor. Sign records the processor
                             // assembly's full name there, and this test reads it back.
                             if (   (samEntry.ProcessorType == SignatureProcessorNameType.Opaque)
-                                && (samEntry.ProcessorName.IndexOf("WindowsBase") != -1))
+                                && (samEntry.ProcessorName.IndexOf(Assembly.GetExecutingAssembly().GetName().Name) != -1))
                             {
                                 sigProcessor = DigitalSignatureProcessor.Xml;
                             }
@@ -519,22 +519,22 @@ namespace System.IO.CompoundFile
             return signatureProcessor;
         }
 
-        private X509CertificateEx PromptForSignature(IntPtr hwndParent)
+        private X509Certificate2 PromptForSignature(IntPtr hwndParent)
         {
             // Shows a single-selection dialog over the current user's personal store. It returns
             // the chosen certificate, or null when the user cancels or no certificate is offered.
-            X509CertificateEx signingCert = null;
+            X509Certificate2 signingCert = null;
 
             // "My" is the current user's personal certificate store. OpenExistingOnly throws
             // instead of creating the store when it is missing.
             X509Store storeMy = new X509Store("My", StoreLocation.CurrentUser);
             storeMy.Open(OpenFlags.OpenExistingOnly);
 
-            X509CertificateExCollection certCollection = storeMy.Certificates;
+            X509Certificate2Collection certCollection = storeMy.Certificates;
             // The certificates are narrowed in steps: first to those valid at this moment, then to
             // those whose key usage includes digital signatures.
-            X509CertificateExCollection validCollection = certCollection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-            X509CertificateExCollection enhKeyUsageCollection = validCollection.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
+            X509Certificate2Collection validCollection = certCollection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            X509Certificate2Collection enhKeyUsageCollection = validCollection.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
 
             // If the signing cert doesn't have an associated private key, remove it
             for (int index = enhKeyUsageCollection.Count - 1; index >= 0; index--)
@@ -584,7 +584,7 @@ namespace System.IO.CompoundFile
         /// <exception cref="System.ArgumentNull, System.ArgumentException">If any arguments are not valid.</exception>
         public bool Sign(DigitalSignatureProcessor sigProcessor,
                          CompoundFileReference[] references,
-                         X509CertificateEx signer,
+                         X509Certificate2 signer,
                          byte[] signatureMetadata,
                          bool signAllExistingSignatures,
                          IntPtr parentWindow)
@@ -622,7 +622,7 @@ namespace System.IO.CompoundFile
         /// <exception cref="System.ArgumentNull, System.ArgumentException">If any arguments are not valid.</exception>
         public bool Sign(DigitalSignatureProcessor sigProcessor,
                          CompoundFileReference reference,
-                         X509CertificateEx signer,
+                         X509Certificate2 signer,
                          byte[] signatureMetadata,
                          bool signAllExistingSignatures,
                          IntPtr parentWindow)
@@ -663,7 +663,7 @@ namespace System.IO.CompoundFile
         /// <returns>False if the user cancels the operation.</returns>
         public bool Sign(DigitalSignatureProcessor sigProcessor,
                          CompoundFileReferenceCollection references,
-                         X509CertificateEx signer,
+                         X509Certificate2 signer,
                          byte[] signatureMetadata,
                          bool signAllExistingSignatures,
                          IntPtr parentWindow)

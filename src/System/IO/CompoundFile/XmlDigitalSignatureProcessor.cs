@@ -77,7 +77,7 @@ namespace System.IO.CompoundFile
 
             AsymmetricAlgorithm signingKey;
 
-            X509CertificateEx cert = GetCertificate(signer, out signingKey);
+            X509Certificate2 cert = GetCertificate(signer, out signingKey);
 
             if (cert == null)
             {
@@ -317,7 +317,7 @@ namespace System.IO.CompoundFile
         /// </summary>
         /// <param name="signatureStream"></param>
         /// <returns></returns>
-        public X509CertificateEx GetX509Certificate(
+        public X509Certificate2 GetX509Certificate(
             Stream signatureStream
             )
         {
@@ -334,7 +334,7 @@ namespace System.IO.CompoundFile
 
             settingsDoc.Load(sr);
 
-            X509CertificateEx cert = null;
+            X509Certificate2 cert = null;
 
             // Find key info node
             XmlNodeList nodeList = settingsDoc.GetElementsByTagName("KeyInfo");
@@ -352,7 +352,7 @@ namespace System.IO.CompoundFile
                     keyInfoX509Data = (KeyInfoX509Data)keyInfoEnum.Current;
                     ArrayList x509Collection = keyInfoX509Data.Certificates;
 
-                    foreach (X509CertificateEx x509 in x509Collection)
+                    foreach (X509Certificate2 x509 in x509Collection)
                     {
                         cert = x509;
                         break;
@@ -456,12 +456,12 @@ namespace System.IO.CompoundFile
         /// <param name="signer">signer id defined as rawcertdata</param>
         /// <param name="csp">asymmetric algorithm used to create the signature</param>
         /// <returns></returns>
-        internal static X509CertificateEx GetCertificate(
+        internal static X509Certificate2 GetCertificate(
             byte[] signer,
             out AsymmetricAlgorithm csp
             )
         {      
-            X509CertificateEx cert =  null;
+            X509Certificate2 cert =  null;
 
             // create / open the "Personal" certificate store as read-only
             X509Store userStore = new X509Store("My", StoreLocation.CurrentUser);
@@ -470,13 +470,13 @@ namespace System.IO.CompoundFile
             userStore.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
 
             // set of certificates selected by policy
-            X509CertificateExCollection allPolicyAllowedCerts = userStore.Certificates;
+            X509Certificate2Collection allPolicyAllowedCerts = userStore.Certificates;
 
             if (signer != null)
             {
                 // given a confiment policy will have to find and match the incoming cert to one
                 // we know how to build a private key for?  fingerprint is unique enough?
-                cert = new X509CertificateEx(signer);
+                cert = new X509Certificate2(signer);
 
                 allPolicyAllowedCerts = allPolicyAllowedCerts.Find(X509FindType.FindByThumbprint, cert.Thumbprint, true);
 

@@ -15,7 +15,6 @@ using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using MS.Internal.CompoundFile;
-using MS.Internal.Packaging;
 
 namespace System.IO.CompoundFile
 {
@@ -136,9 +135,9 @@ namespace System.IO.CompoundFile
         /// Produces a X509Certificate object containing the public key information of the 
         /// signer of the data used when the signature was computed.
         /// </summary>
-        /// <returns>a X509CertificateEx object containing the public key information of 
+        /// <returns>a X509Certificate2 object containing the public key information of 
         /// the signer of the data used when the signature was computed</returns>
-        public X509CertificateEx GetX509Certificate()
+        public X509Certificate2 GetX509Certificate()
         {
             LazyInit(LazyInitEnum.EnsureSignatureProcessor | LazyInitEnum.EnsureSignatureStream);
             _signatureStream.Seek(0, SeekOrigin.Begin);
@@ -284,7 +283,7 @@ namespace System.IO.CompoundFile
         {
             VerifyResult result = VerifyResult.Success;
             
-            X509CertificateEx cert = GetX509Certificate();
+            X509Certificate2 cert = GetX509Certificate();
             // The certificate must first pass its own Verify before its extensions are examined.
             bool verified = cert.Verify();
 
