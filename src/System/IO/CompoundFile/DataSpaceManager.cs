@@ -98,7 +98,14 @@ namespace System.IO.CompoundFile
             }
             if (dataSpaceLabel != DataSpaceOf(streamName))
             {
-                _streamDataSpaces[streamName] = dataSpaceLabel;
+                if (dataSpaceLabel == null)
+                {
+                    _streamDataSpaces.Remove(streamName);
+                }
+                else
+                {
+                    _streamDataSpaces[streamName] = dataSpaceLabel;
+                }
                 Save();
             }
         }
@@ -171,16 +178,8 @@ namespace System.IO.CompoundFile
                         writer.Write(transformLabel);
                     }
                 }
-                ArrayList streams = new ArrayList();
+                writer.Write(_streamDataSpaces.Count);
                 foreach (DictionaryEntry entry in _streamDataSpaces)
-                {
-                    if (entry.Value != null)
-                    {
-                        streams.Add(entry);
-                    }
-                }
-                writer.Write(streams.Count);
-                foreach (DictionaryEntry entry in streams)
                 {
                     writer.Write((string)entry.Key);
                     writer.Write((string)entry.Value);

@@ -130,7 +130,12 @@ namespace System.IO.CompoundFile
 
         internal int StgMode
         {
-            get { return (Root.OpenAccess == FileAccess.Read ? Native.STGM_READ : Native.STGM_READWRITE) | Native.STGM_SHARE_EXCLUSIVE; }
+            get { return StgModeFor(Root.OpenAccess); }
+        }
+
+        internal static int StgModeFor(FileAccess access)
+        {
+            return (access == FileAccess.Read ? Native.STGM_READ : Native.STGM_READWRITE) | Native.STGM_SHARE_EXCLUSIVE;
         }
 
         // The open storage, or null when it does not exist.

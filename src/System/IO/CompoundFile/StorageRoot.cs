@@ -23,7 +23,7 @@ namespace System.IO.CompoundFile
         public static StorageRoot Open(string path, FileMode mode, FileAccess access)
         {
             ContainerUtilities.CheckAgainstNull(path, "path");
-            int stgMode = (access == FileAccess.Read ? Native.STGM_READ : Native.STGM_READWRITE) | Native.STGM_SHARE_EXCLUSIVE;
+            int stgMode = StgModeFor(access);
             Native.SecuritySuppressedIStorage storage;
             if (mode == FileMode.Create || mode == FileMode.CreateNew || (mode == FileMode.OpenOrCreate && !File.Exists(path)))
             {
@@ -41,7 +41,7 @@ namespace System.IO.CompoundFile
         {
             ContainerUtilities.CheckAgainstNull(baseStream, "baseStream");
             FileAccess access = baseStream.CanWrite ? FileAccess.ReadWrite : FileAccess.Read;
-            int stgMode = (access == FileAccess.Read ? Native.STGM_READ : Native.STGM_READWRITE) | Native.STGM_SHARE_EXCLUSIVE;
+            int stgMode = StgModeFor(access);
             LockBytesOnStream lockBytes = new LockBytesOnStream(baseStream);
             Native.SecuritySuppressedIStorage storage;
             if (baseStream.Length == 0)

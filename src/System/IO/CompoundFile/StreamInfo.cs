@@ -145,10 +145,11 @@ namespace System.IO.CompoundFile
                 }
             }
             Stream stream = new StreamStream(core, access);
-            core.dataSpaceLabel = parentStorage.Root.GetDataSpaceManager().DataSpaceOf(FullName);
+            DataSpaceManager dataSpaces = parentStorage.Root.GetDataSpaceManager();
+            core.dataSpaceLabel = dataSpaces.DataSpaceOf(FullName);
             if (core.dataSpaceLabel != null)
             {
-                stream = parentStorage.Root.GetDataSpaceManager().GetTransformedStream(stream, core.dataSpaceLabel);
+                stream = dataSpaces.GetTransformedStream(stream, core.dataSpaceLabel);
             }
             if (mode == FileMode.Truncate)
             {
