@@ -85,6 +85,31 @@ namespace CoreBase.Tests
         }
 
         [Fact]
+        public void DeletedStreamComesBackWithoutItsTypeMetadataOrTransform()
+        {
+            CompoundFileMetadataKey key = new CompoundFileMetadataKey("Author", "Test");
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            DefineCompressedSpace(root, 1024).MakeReady();
+            StreamInfo stream = new StreamInfo(root, "s");
+            Write(stream, "x");
+            stream.MimeType = "text/plain";
+            stream.Metadata()[key] = "Ann";
+            stream.Delete();
+            Write(stream, "y");
+            Assert.Null(stream.MimeType);
+            Assert.False(stream.Metadata().Contains(key));
+
+            StreamInfo packed = new StreamInfo(root, "Docs\\z");
+            packed.Create("compressed").Close();
+            new StorageInfo(root, "Docs").Delete(true);
+            using (Stream plain = packed.Open(FileMode.CreateNew))
+            {
+                Assert.IsNotType<CompressionStream>(plain);
+            }
+            root.Close();
+        }
+
+        [Fact]
         public void RootOnAMemoryStream()
         {
             MemoryStream memory = new MemoryStream();
@@ -121,6 +146,18 @@ namespace CoreBase.Tests
                 Assert.False(s.CanWrite);
                 Assert.Throws<NotSupportedException>(() => s.WriteByte(1));
             }
+            root.Close();
+        }
+
+        [Fact]
+        public void RootCreateNewRefusedAndTruncateEmpties()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            Write(new StreamInfo(root, "s"), "x");
+            root.Close();
+            Assert.Throws<IOException>(() => StorageRoot.Open(_path, FileMode.CreateNew, FileAccess.ReadWrite));
+            root = StorageRoot.Open(_path, FileMode.Truncate, FileAccess.ReadWrite);
+            Assert.Empty(Names(root));
             root.Close();
         }
 
@@ -435,6 +472,30 @@ namespace CoreBase.Tests
             Assert.Equal(1, manager.RemoveAllRenditions(false));
             manager.Write(root);
             Assert.Empty(new RenditionManager(root).Renditions);
+            root.Close();
+        }
+
+        [Fact]
+        public void EmptiedRenditionListReopens()
+        {
+            StorageRoot root = StorageRoot.Open(_path, FileMode.Create, FileAccess.ReadWrite);
+            RenditionManager manager = new RenditionManager(root);
+            RenditionInfo print = manager.CreateRendition("print");
+            print.MimeType = "text/plain";
+            print.AddStartStream(new StreamInfo(root, "print"));
+            manager.Write(root);
+            manager.RemoveRendition("print", false);
+            manager.Write(root);
+            root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.ReadWrite);
+            manager = new RenditionManager(root);
+            Assert.Empty(manager.Renditions);
+            RenditionInfo screen = manager.CreateRendition("screen");
+            screen.MimeType = "text/plain";
+            screen.AddStartStream(new StreamInfo(root, "screen"));
+            manager.Write(root);
+            Assert.Equal("screen", new RenditionManager(root).Renditions[0].ID);
             root.Close();
         }
 

@@ -120,5 +120,16 @@ namespace CoreBase.Tests
             Assert.True(counter.IsChangeable);
             Assert.False(((Changeable)new PropertyMetadata(MakeCounter(1)).DefaultValue).IsChangeable);
         }
+
+        [Fact]
+        public void FreezingTellsTheHandlersOnce()
+        {
+            Counter counter = MakeCounter(1);
+            List<bool> seen = new List<bool>();
+            counter.Changed += delegate { seen.Add(counter.IsChangeable); };
+            counter.MakeUnchangeable();
+            counter.MakeUnchangeable();
+            Assert.Equal(new[] { false }, seen);
+        }
     }
 }

@@ -777,7 +777,8 @@ namespace System.Windows
                 // Derived freezing runs first; if it throws, this object's flags and context are
                 // left as they were.
                 MakeUnchangeableCore(/*isChecking*/ false);
-                _state = InternalState.Unchangeable;
+                // The handler bits stay until the handlers below have been told.
+                _state = InternalState.Unchangeable | (_state & (InternalState)HandlerBitsMask);
                 // After this the object has no context, so later VerifyContext calls on it return
                 // without checking.
                 _uiContext = null;
@@ -792,7 +793,7 @@ namespace System.Windows
                 // The shared field is emptied, dropping any cached clone or handler storage; a
                 // frozen object keeps neither.
                 _handlerStorageOrLastClone = null;
-                _state &= ~InternalState.StorageIsForHandlers;
+                _state = InternalState.Unchangeable;
             }
             // Freezing an already frozen object changes nothing and still reports true.
             return true;

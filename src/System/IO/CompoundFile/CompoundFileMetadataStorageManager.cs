@@ -40,6 +40,13 @@ namespace System.IO.CompoundFile
             return new CompoundFileMetadataDictionary(streamCore.ssips, readOnly);
         }
 
+        // Drops the metadata of a deleted stream, so a stream made again under its name has none.
+        internal static void DeleteDictionary(StorageInfo storage, StreamInfoCore streamCore)
+        {
+            new StreamInfo(new StorageInfo(storage, _metadataStorageName), streamCore.streamNameInternal).Delete();
+            streamCore.ssips = null;
+        }
+
         private const string _metadataStorageName = "\x0005" + "Metadata";
     }
 

@@ -405,7 +405,7 @@ namespace System.IO.CompoundFile
             IEnumerator listEnum = ((IEnumerable)renditionList).GetEnumerator();
             ArrayList rendInfoList = new ArrayList();
         
-            while(listEnum.MoveNext())
+            while(listEnum != null && listEnum.MoveNext())
             {
                 // Each wrapper shares its entry with renditionList instead of copying it, so edits
                 // made through a RenditionInfo reach what Write saves.

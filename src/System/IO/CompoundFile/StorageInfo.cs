@@ -99,6 +99,18 @@ namespace System.IO.CompoundFile
             {
                 throw new IOException(SR.Get(SRID.StorageNotEmpty, new object[] { FullName }));
             }
+            // Each child goes through its own Delete, which drops what the library keeps for it.
+            foreach (object child in this)
+            {
+                if (child is StreamInfo)
+                {
+                    ((StreamInfo)child).Delete();
+                }
+                else
+                {
+                    ((StorageInfo)child).Delete(true);
+                }
+            }
             parentStorage.SafeIStorage.DestroyElement(core.storageNameInternal);
             core.securitySuppressedIStorage = null;
             core.elementInfoCores.Clear();

@@ -7,6 +7,7 @@ namespace System.IO.CompoundFile
 {
     using System;
     using System.IO;
+    using System.Windows;
     using MS.Internal.CompoundFile;
 
     public class StorageRoot : StorageInfo, IDisposable
@@ -25,7 +26,11 @@ namespace System.IO.CompoundFile
             ContainerUtilities.CheckAgainstNull(path, "path");
             int stgMode = StgModeFor(access);
             Native.SecuritySuppressedIStorage storage;
-            if (mode == FileMode.Create || mode == FileMode.CreateNew || (mode == FileMode.OpenOrCreate && !File.Exists(path)))
+            if (mode == FileMode.CreateNew && File.Exists(path))
+            {
+                throw new IOException(SR.Get(SRID.ElementExists, new object[] { path }));
+            }
+            if (mode == FileMode.Create || mode == FileMode.CreateNew || (mode == FileMode.Truncate && File.Exists(path)) || (mode == FileMode.OpenOrCreate && !File.Exists(path)))
             {
                 Native.StgCreateDocfile(path, stgMode | Native.STGM_CREATE, 0, out storage);
             }

@@ -169,6 +169,8 @@ namespace System.IO.CompoundFile
                 parentStorage.SafeIStorage.DestroyElement(core.streamNameInternal);
                 core.securitySuppressedIStream = null;
                 parentStorage.Root.GetDataSpaceManager().SetDataSpace(FullName, null);
+                MimeType = null;
+                CompoundFileMetadataStorageManager.DeleteDictionary(parentStorage, core);
                 parentStorage.NameMapChanged(Name, core.streamNameInternal, true);
             }
         }
