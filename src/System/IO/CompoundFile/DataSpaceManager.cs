@@ -110,6 +110,27 @@ namespace System.IO.CompoundFile
             }
         }
 
+        // Takes every stream inside the storage out of its data space, with one save.
+        internal void RemoveDataSpacesUnder(string storageName)
+        {
+            ArrayList inside = new ArrayList();
+            foreach (string streamName in _streamDataSpaces.Keys)
+            {
+                if (streamName.StartsWith(storageName + "\\", StringComparison.Ordinal))
+                {
+                    inside.Add(streamName);
+                }
+            }
+            foreach (string streamName in inside)
+            {
+                _streamDataSpaces.Remove(streamName);
+            }
+            if (inside.Count > 0)
+            {
+                Save();
+            }
+        }
+
         // Wraps the stored stream in the transforms of the data space; each must be ready.
         internal Stream GetTransformedStream(Stream storedStream, string dataSpaceLabel)
         {

@@ -99,19 +99,10 @@ namespace System.IO.CompoundFile
             {
                 throw new IOException(SR.Get(SRID.StorageNotEmpty, new object[] { FullName }));
             }
-            // Each child goes through its own Delete, which drops what the library keeps for it.
-            foreach (object child in this)
-            {
-                if (child is StreamInfo)
-                {
-                    ((StreamInfo)child).Delete();
-                }
-                else
-                {
-                    ((StorageInfo)child).Delete(true);
-                }
-            }
             parentStorage.SafeIStorage.DestroyElement(core.storageNameInternal);
+            // The type tables, metadata and long names inside go with the storage; the data spaces
+            // of its streams are kept by the root.
+            Root.GetDataSpaceManager().RemoveDataSpacesUnder(FullName);
             core.securitySuppressedIStorage = null;
             core.elementInfoCores.Clear();
             core.longNameManager = null;

@@ -26,11 +26,12 @@ namespace System.IO.CompoundFile
             ContainerUtilities.CheckAgainstNull(path, "path");
             int stgMode = StgModeFor(access);
             Native.SecuritySuppressedIStorage storage;
-            if (mode == FileMode.CreateNew && File.Exists(path))
+            bool exists = File.Exists(path);
+            if (exists && mode == FileMode.CreateNew)
             {
                 throw new IOException(SR.Get(SRID.ElementExists, new object[] { path }));
             }
-            if (mode == FileMode.Create || mode == FileMode.CreateNew || (mode == FileMode.Truncate && File.Exists(path)) || (mode == FileMode.OpenOrCreate && !File.Exists(path)))
+            if (mode == FileMode.Create || mode == FileMode.CreateNew || (mode == FileMode.Truncate && exists) || (mode == FileMode.OpenOrCreate && !exists))
             {
                 Native.StgCreateDocfile(path, stgMode | Native.STGM_CREATE, 0, out storage);
             }
