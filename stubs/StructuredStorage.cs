@@ -227,7 +227,7 @@ namespace MS.Internal.CompoundFile
                     stream.Seek(0, (int)SeekOrigin.Begin, out position);
                     stream.Read(data, data.Length, out read);
                     BinaryReader reader = new BinaryReader(new MemoryStream(data, 0, read));
-                    for (int count = reader.ReadInt32(); count > 0; count--)
+                    for (int count = read == 0 ? 0 : reader.ReadInt32(); count > 0; count--)
                     {
                         string name = reader.ReadString();
                         _properties[name] = reader.ReadString();

@@ -234,6 +234,13 @@ namespace CoreBase.Tests
             Assert.False(metadata.Contains(new CompoundFileMetadataKey("Author", "Other")));
             Assert.Throws<InvalidOperationException>(() => metadata[key] = "Bob");
             root.Close();
+
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.ReadWrite);
+            new StreamInfo(root, "Draft").Metadata()[key] = "Unflushed";
+            root.Close();
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.Read);
+            Assert.Null(new StreamInfo(root, "Draft").Metadata()[key]);
+            root.Close();
         }
 
         [Fact]
