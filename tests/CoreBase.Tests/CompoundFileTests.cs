@@ -62,6 +62,21 @@ namespace CoreBase.Tests
             Assert.Equal(6, nested.Length);
             Assert.Equal(new List<string> { "A\\", longName }, Names(root));
             Assert.Equal("long", Read(new StreamInfo(root, longName)));
+            using (Stream table = new StreamInfo(root, "\x0006NameMapTable").Open(FileMode.Open))
+            {
+                FormatVersion version = FormatVersion.Read(table);
+                version.UpdaterVersion = new VersionTuple(9, 0);
+                table.Position = 0;
+                version.Write(table);
+            }
+            root.Close();
+
+            // A name table that this code may not update is refused before it is truncated.
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.ReadWrite);
+            Assert.Throws<InvalidOperationException>(() => Write(new StreamInfo(root, new string('m', 40)), "more"));
+            root.Close();
+            root = StorageRoot.Open(_path, FileMode.Open, FileAccess.Read);
+            Assert.Equal("long", Read(new StreamInfo(root, longName)));
             root.Close();
         }
 
@@ -316,6 +331,29 @@ namespace CoreBase.Tests
                 Assert.Equal(new ArraySegment<byte>(data, 4500, 1000).ToArray(), middle);
             }
             root.Close();
+
+            // Writing past a partly filled last block leaves its unused tail reading as zeros.
+            MemoryStream raw = new MemoryStream();
+            Stream gapped = new CompressionStream(raw, 1024, 16, 4, false);
+            gapped.Write(data, 0, 100);
+            gapped.Position = 3000;
+            gapped.Write(data, 0, 10);
+            byte[] gap = new byte[3010];
+            gapped.Position = 0;
+            Assert.Equal(3010, gapped.Read(gap, 0, gap.Length));
+            Assert.Equal(new byte[2900], new ArraySegment<byte>(gap, 100, 2900).ToArray());
+
+            // A block that grows in front of stored data cut short is refused, not flushed forever.
+            raw = new MemoryStream();
+            Stream cut = new CompressionStream(raw, 1024, 16, 4, false);
+            cut.Write(data, 0, data.Length);
+            cut.Close();
+            byte[] stored = raw.ToArray();
+            raw = new MemoryStream();
+            raw.Write(stored, 0, stored.Length - 2500);
+            cut = new CompressionStream(raw, 1024, 16, 4, false);
+            cut.Write(data, 5000, 1000);
+            Assert.Equal(System.Windows.SR.Get(System.Windows.SRID.CorruptStream), Assert.Throws<IOException>(() => cut.Flush()).Message);
         }
 
         [Fact]

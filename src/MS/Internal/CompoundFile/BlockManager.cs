@@ -396,7 +396,9 @@ namespace MS.Internal.CompoundFile
                     throw new System.IO.IOException(SR.Get(SRID.CorruptStream));
                 }
                 _baseStream.Seek( _blockTable.NativeBlockPos( entry.ID ), System.IO.SeekOrigin.Begin );
-                _baseStream.Read( entry.Buffer, 0, _blockTable[entry.ID]);
+                if( _baseStream.Read( entry.Buffer, 0, _blockTable[entry.ID]) != _blockTable[entry.ID] ) {
+                    throw new System.IO.IOException(SR.Get(SRID.CorruptStream));
+                }
             }
 
             // UsedBytes takes the table's converted size: zero for a never-written block, which
@@ -449,6 +451,10 @@ namespace MS.Internal.CompoundFile
                 while( bytesLeft > 0 ) {
                     _baseStream.Seek( startPos, System.IO.SeekOrigin.Begin );
                     forward  = _baseStream.Read( temp, 0, amountToCopy );
+                    if (forward != amountToCopy) {
+                            // Reading block was insufficient. Invalid Compound File format.
+                            throw new System.IO.IOException(SR.Get(SRID.CorruptStream));
+                    }
 
                     _baseStream.Seek( startPos + shift, System.IO.SeekOrigin.Begin );
                     _baseStream.Write( temp, 0, forward );

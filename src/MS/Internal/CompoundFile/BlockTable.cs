@@ -104,7 +104,7 @@ namespace MS.Internal.CompoundFile
                 if( _blocks.Count > 0 ) {
                     // Example: three blocks of 1024 with a last block of 452 give 2*1024+452 =
                     // 2500.
-                    return ( (_blocks.Count -1) * _blockSize +  _lastBlockSize );
+                    return ( (long)(_blocks.Count -1) * _blockSize +  _lastBlockSize );
                 }
                 return 0;
             }

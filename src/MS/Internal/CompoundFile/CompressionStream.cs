@@ -385,6 +385,16 @@ namespace MS.Internal.CompoundFile
 
                 if (blockDiff > 0)  //append a new block
                 {
+                    // The old last block stops ending the stream, so its unused tail is zeroed and
+                    // counted, as every block before the last is read back at its full size.
+                    CacheEntry lastEntry = _blockManager.BlockCount > 0 ? _blockManager.GetBlock(_blockManager.BlockCount - 1) : null;
+                    if (lastEntry != null && lastEntry.UsedBytes < BlockSize)
+                    {
+                        Array.Clear(lastEntry.Buffer, lastEntry.UsedBytes, BlockSize - lastEntry.UsedBytes);
+                        lastEntry.UsedBytes = BlockSize;
+                        lastEntry.Dirty = true;
+                    }
+
                     while (blockDiff-- > 0)
                     {
                         currentEntry = _blockManager.NewBlock();

@@ -162,7 +162,7 @@ namespace System.IO.CompoundFile
 
             if (tableInfo.Exists == true)
             {
-                Stream fileStream = tableInfo.Open(FileMode.Open);
+                using Stream fileStream = tableInfo.Open(FileMode.Open);
 
                 int readBytes = 0;
                 _fileFormatVersion = FormatVersion.Read(fileStream, out readBytes);
@@ -236,7 +236,15 @@ namespace System.IO.CompoundFile
             }
             else
             {
-                Stream fileStream = tableInfo.Open(FileMode.Create);
+                // Only a table read from the file carries a version here; that version must
+                // permit updates by this code's version, otherwise the write stops with an
+                // exception before the stored table is truncated.
+                if (_fileFormatVersion != null && _fileFormatVersion.IsUpdatableBy(_defaultFormatVersionTuple) == false)
+                {
+                    throw new InvalidOperationException(SR.Get(SRID.NameTableVersionMismatchWrite));
+                }
+
+                using Stream fileStream = tableInfo.Open(FileMode.Create);
 
                 //  If our version isn't set, set it (we wrote this name table), write the version.
                 if (_fileFormatVersion == null)
@@ -245,14 +253,6 @@ namespace System.IO.CompoundFile
                 }
                 else
                 {
-                    // Only a table read from the file carries a version here; that version must
-                    // permit updates by this code's version, otherwise the write stops with an
-                    // exception.
-                    if (_fileFormatVersion.IsUpdatableBy(_defaultFormatVersionTuple) == false)
-                    {
-                        throw new InvalidOperationException(SR.Get(SRID.NameTableVersionMismatchWrite));
-                    }
-
                     //  You need to write out the highest updater version!
                     _fileFormatVersion.UpdaterVersion = _defaultFormatVersionTuple;
                     _fileFormatVersion.Write(fileStream);

@@ -217,8 +217,12 @@ namespace System.IO.CompoundFile
 			// This is inline with the IList interface implementation
 			if (value is StreamInfo)
 			{
-				_streamInfoList.Remove(value);
-				_streamInfoPathList.Remove(((StreamInfo)value).FullName);
+				int index = _streamInfoList.IndexOf(value);
+				if (index >= 0)
+				{
+					_streamInfoList.RemoveAt(index);
+					_streamInfoPathList.RemoveAt(index);
+				}
 			}
 		}
 

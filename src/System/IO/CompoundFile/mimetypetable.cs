@@ -101,7 +101,7 @@ namespace System.IO.CompoundFile
 
         internal void ReadTable()
         {
-            BinaryReader reader = new BinaryReader(_tableStreamInfo.Open(FileMode.Open));
+            using BinaryReader reader = new BinaryReader(_tableStreamInfo.Open(FileMode.Open));
 
             // Layout is an Int32 version 1, an Int32 name count, the name and id pairs, an Int32
             // type count, then the type strings, each string length-prefixed as BinaryWriter
