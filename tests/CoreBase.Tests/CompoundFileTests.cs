@@ -462,6 +462,7 @@ namespace CoreBase.Tests
             collection.Remove(new CompoundFileStreamReference("a\\S"));
             Assert.Single(collection);
             Assert.Null(collection[0]);
+            Assert.False(collection.IsSynchronized);
             CompoundFileReferenceCollection readOnly = new CompoundFileReferenceCollection(new CompoundFileReference[] { new CompoundFileStorageReference("A") }, true);
             Assert.Throws<NotSupportedException>(() => readOnly.RemoveAt(0));
             readOnly.Invalidate();
@@ -477,6 +478,8 @@ namespace CoreBase.Tests
             CompoundFileUri parsed = CompoundFileUri.CreateFromAbsoluteUri(new Uri(built.ToString()));
             Assert.Equal("Docs\\Second", parsed.StreamPath);
             Assert.Equal(file, parsed.ContainerReference);
+            built = CompoundFileUri.CreateFromStreamPath(file, "Docs\\Größe");
+            Assert.Equal("Docs\\Größe", CompoundFileUri.CreateFromAbsoluteUri(new Uri(built.ToString())).StreamPath);
             Assert.Throws<ArgumentException>(() => CompoundFileUri.CreateFromStreamPath(new Uri("a", UriKind.Relative), "s"));
             Assert.Throws<ArgumentException>(() => CompoundFileUri.CreateFromAbsoluteUri(new Uri(CompoundFileUri.UriSchemeContainer + "://x/y")));
         }

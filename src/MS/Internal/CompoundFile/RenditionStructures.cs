@@ -90,7 +90,7 @@ namespace MS.Internal.CompoundFile
         {
             if (renditions == null)
             {
-                return null;
+                return new ArrayList().GetEnumerator();
             }
             // Entries come out in list order: stream order for a list that was read, insertion
             // order otherwise, with replaced entries keeping their slot.

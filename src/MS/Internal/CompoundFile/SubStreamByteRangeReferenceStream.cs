@@ -25,15 +25,14 @@ namespace MS.Internal.CompoundFile
         {
             if (inStream == null)
                 throw new ArgumentNullException("inStream");
+            if (!inStream.CanSeek)
+                throw new InvalidOperationException(SR.Get(SRID.SubStreamMustSeek));
             if (offset < 0 || offset > inStream.Length)
                 throw new ArgumentOutOfRangeException("offset");
             // A zero length is accepted here, unlike in CompoundFileByteRangeReference. The first
             // Read then marks the stream exhausted and returns 0.
             if (length < 0 || (offset+length) > inStream.Length)
                 throw new ArgumentOutOfRangeException("length");
-
-            if (!inStream.CanSeek)
-                throw new InvalidOperationException(SR.Get(SRID.SubStreamMustSeek));
 
             _stream = inStream;
             _offset = offset;

@@ -27,13 +27,12 @@ namespace MS.Internal.CompoundFile
         {
             if (inStream == null)
                 throw new ArgumentNullException("inStream");
+            if (!inStream.CanSeek)
+                throw new InvalidOperationException(SR.Get(SRID.SubStreamMustSeek));
             // The stored entry count is checked later, in SeekToIndexEntry, which throws
             // ArgumentOutOfRangeException once the index reaches that count.
             if (index < 0 || index > inStream.Length)
                 throw new ArgumentException(SR.Get(SRID.SeekNegative));
-
-            if (!inStream.CanSeek)
-                throw new InvalidOperationException(SR.Get(SRID.SubStreamMustSeek));
 
             _stream = inStream;
             _index = index;

@@ -96,11 +96,19 @@ namespace MS.Internal.CompoundFile
             _stream = _streamInfo.Open(FileMode.Open, _streamInfo.OpenAccess);
 
             // Reset needs Seek both for the index walk and for the byte-range offset, so a
-            // non-seekable stream is rejected before Reset runs.
-            if (!_stream.CanSeek)
-                throw new InvalidOperationException(SR.Get(SRID.SubStreamMustSeek));
+            // non-seekable stream is rejected before Reset runs; either failure closes the stream.
+            try
+            {
+                if (!_stream.CanSeek)
+                    throw new InvalidOperationException(SR.Get(SRID.SubStreamMustSeek));
 
-            Reset();
+                Reset();
+            }
+            catch
+            {
+                _stream.Close();
+                throw;
+            }
         }
 
         // Empty constructor used by derived classes.

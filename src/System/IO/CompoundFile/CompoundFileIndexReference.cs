@@ -126,7 +126,7 @@ namespace System.IO.CompoundFile
             if (!sInfo.Exists)
                 return false;
 
-            Stream s = sInfo.Open(FileMode.Open, sInfo.OpenAccess);
+            using Stream s = sInfo.Open(FileMode.Open, sInfo.OpenAccess);
             BinaryReader br = new BinaryReader(s, System.Text.Encoding.Unicode);
 
             // The next int record is the number of IndexEntries in this stream

@@ -342,7 +342,7 @@ namespace System.IO.CompoundFile
             get
             {
                 CheckValid(false);
-                return true;
+                return false;
             }
         }
 

@@ -10,7 +10,6 @@
  */
 using System.Runtime.Serialization;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace System.IO.CompoundFile
@@ -215,7 +214,7 @@ namespace System.IO.CompoundFile
 
         /// <summary>
         /// Hides Uri.Fragment, which throws for relative URIs; for those this returns the text from
-        /// the last '#' on, or empty when '#' is absent or at index 0.
+        /// the last '#' on, or empty when '#' is absent.
         /// </summary>
         public new string Fragment
         {
@@ -228,7 +227,7 @@ namespace System.IO.CompoundFile
 
                 string uriString = ToString();
                 int index = uriString.LastIndexOf('#');
-                if (index > 0)
+                if (index >= 0)
                 {
                     return uriString.Substring(index);
                 }
@@ -250,7 +249,7 @@ namespace System.IO.CompoundFile
 
                 string uriString = ToString();
                 int index = uriString.LastIndexOf('?');
-                if (index > 0)
+                if (index >= 0)
                 {
                     return uriString.Substring(index);
                 }
@@ -385,9 +384,8 @@ namespace System.IO.CompoundFile
 
         private static string UnescapeString(string s)
         {
-            // Percent escapes are rewritten as \x escapes so Regex.Unescape decodes them: %20
-            // becomes \x20 and then a space.
-            return Regex.Unescape(s.Replace("%", "\\x"));
+            // Percent escapes are decoded as UTF-8, so %20 becomes a space and %C3%B6 one 'ö'.
+            return Uri.UnescapeDataString(s);
         }
 
         /// <summary>

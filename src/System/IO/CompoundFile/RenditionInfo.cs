@@ -175,8 +175,10 @@ public class RenditionInfo {
     public void RemoveReference(string fullPath)
     {
         if ((fullPath != null) && (fullPath.Length > 0))
+        {
             info.RemoveReference(new CompoundFileStreamReference(fullPath));
-       info.RemoveReference(new CompoundFileStorageReference(fullPath));
+            info.RemoveReference(new CompoundFileStorageReference(fullPath));
+        }
     }
 
     public void RemoveReference(StreamInfo[] streams)

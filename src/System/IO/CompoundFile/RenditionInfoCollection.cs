@@ -166,7 +166,7 @@ namespace System.IO.CompoundFile {
         }
 
         public bool IsSynchronized {
-            get { CheckValid(); return true; }
+            get { CheckValid(); return false; }
         }
 
         public object SyncRoot {

@@ -127,7 +127,7 @@ namespace System.IO.CompoundFile
                         
             // Reached only when the stream exists. A missing stream leaves both fields null, and
             // Renditions then treats the set as empty.
-            Stream rendStreamHandle = rendStream.Open(FileMode.Open, FileAccess.Read);
+            using Stream rendStreamHandle = rendStream.Open(FileMode.Open, FileAccess.Read);
 
             // Initialize the RenditionList structure from rendStreamHandle
             renditionList = new RenditionList(rendStreamHandle);
@@ -386,7 +386,7 @@ namespace System.IO.CompoundFile
             }
             
             // FileMode.Create replaces any existing stream content with the newly written list.
-            Stream rendStreamHandle = rendStream.Open(FileMode.Create, FileAccess.ReadWrite);
+            using Stream rendStreamHandle = rendStream.Open(FileMode.Create, FileAccess.ReadWrite);
             
             // write the Renditio list to the stream
             renditionList.Write(rendStreamHandle);
@@ -405,7 +405,7 @@ namespace System.IO.CompoundFile
             IEnumerator listEnum = ((IEnumerable)renditionList).GetEnumerator();
             ArrayList rendInfoList = new ArrayList();
         
-            while(listEnum != null && listEnum.MoveNext())
+            while(listEnum.MoveNext())
             {
                 // Each wrapper shares its entry with renditionList instead of copying it, so edits
                 // made through a RenditionInfo reach what Write saves.
