@@ -56,6 +56,12 @@ namespace CoreBase.Tests
             derived.SetValue(Owner.TagProperty, "x");
             Assert.Equal("got x", derived.GetValue(Owner.TagProperty));
             Assert.Same(UnsetValue.Instance, derived.ReadLocalValue(Owner.TagProperty));
+
+            // A metadata list searched past the empty slots that growth left.
+            MS.Utility.PropertyMetadataList list = new MS.Utility.PropertyMetadataList();
+            list.EnsureIndex(2);
+            list.List[2] = Owner.TagProperty.GetMetadata(typeof(Derived));
+            Assert.Equal(2, list.IndexOf(list.List[2]));
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace MS.Utility
             int index = -1;
             for (int i = 0; i < this.Count; i++)
             {
-                if (this.List[i].Equals(value))
+                if (object.Equals(this.List[i], value))
                 {
                     index = i;
                     break;
@@ -143,7 +143,10 @@ namespace MS.Utility
 
         public void Clear()
         {
-            Array.Clear(this.List, 0, this.Count);
+            if (this.List != null)
+            {
+                Array.Clear(this.List, 0, this.Count);
+            }
             this.Count = 0;
         }
 

@@ -54,8 +54,11 @@ namespace System.Windows
             this._ownerType = ownerType;
             this._defaultMetadata = defaultMetadata;
             this._validateValueCallback = validateValueCallback;
-            this._globalIndex = GlobalIndexCount++;
-            RegisteredPropertyList.Add(this);
+            lock (Synchronized)
+            {
+                this._globalIndex = GlobalIndexCount++;
+                RegisteredPropertyList.Add(this);
+            }
         }
 
         public DependencyProperty AddOwner(Type ownerType)
@@ -186,13 +189,17 @@ namespace System.Windows
                 lock (this)
                 {
                     this.MetadataList.EnsureIndex(dType.ID);
-                    if (dType.BaseType != null)
+                    // An override stored by another thread before the lock was taken is kept.
+                    if (this.MetadataList.List[dType.ID] == null)
                     {
-                        this.MetadataList.List[dType.ID] = this.GetMetadata(dType.BaseType);
-                    }
-                    else
-                    {
-                        this.MetadataList.List[dType.ID] = this._defaultMetadata;
+                        if (dType.BaseType != null)
+                        {
+                            this.MetadataList.List[dType.ID] = this.GetMetadata(dType.BaseType);
+                        }
+                        else
+                        {
+                            this.MetadataList.List[dType.ID] = this._defaultMetadata;
+                        }
                     }
                 }
             }
