@@ -605,6 +605,8 @@ namespace CoreBase.Tests
             Install(certificate, true);
             DigitalSignatureManager manager = new DigitalSignatureManager(root);
             Assert.False(manager.IsSigned());
+            Assert.Throws<ArgumentException>(() => manager.Sign(DigitalSignatureManager.DigitalSignatureProcessor.Xml,
+                new CompoundFileReference[] { new CompoundFileStreamReference("a"), null }, certificate, null, false, IntPtr.Zero));
             Assert.True(manager.Sign(DigitalSignatureManager.DigitalSignatureProcessor.Xml,
                 new CompoundFileReference[] { new CompoundFileStreamReference("a"), new CompoundFileStreamReference("b") }, certificate, null, false, IntPtr.Zero));
             Assert.True(manager.Sign(DigitalSignatureManager.DigitalSignatureProcessor.Xml, new CompoundFileStreamReference("a"), certificate, null, false, IntPtr.Zero));
@@ -619,19 +621,34 @@ namespace CoreBase.Tests
             DigitalSignature signature = manager.GetSignature(identifier);
             Assert.Equal(certificate.RawData, signature.GetSigner());
             Assert.Equal(certificate.Thumbprint, signature.GetX509Certificate().Thumbprint);
+            Assert.Equal(DateTimeKind.Utc, signature.SigningTime().Kind);
 
             Write(new StreamInfo(root, "b"), "changed");
             List<string> invalid = new List<string>();
-            Assert.Equal(DigitalSignature.VerifyResult.InvalidSignature, new DigitalSignatureManager(root).VerifySignatures(
-                delegate(DigitalSignature bad, DigitalSignature.VerifyResult result) { invalid.Add(bad.References.Count + " " + result); return true; }, true));
+            manager = new DigitalSignatureManager(root);
+            Assert.Equal(DigitalSignature.VerifyResult.InvalidSignature, manager.VerifySignatures(
+                delegate(DigitalSignature bad, DigitalSignature.VerifyResult result)
+                {
+                    invalid.Add(bad.References.Count + " " + result);
+                    manager.RemoveSignature(bad.Identifier);
+                    return true;
+                }, true));
             Assert.Equal(new List<string> { "3 InvalidSignature" }, invalid);
 
-            manager = new DigitalSignatureManager(root);
-            manager.RemoveSignature(manager.Signatures.Cast<DigitalSignature>().First(s => s.References.Count == 3).Identifier);
             Assert.Equal(DigitalSignature.VerifyResult.Success, new DigitalSignatureManager(root).VerifySignatures(null, true));
             Assert.Throws<InvalidOperationException>(() => manager.RemoveSignature(Guid.NewGuid().ToString()));
             manager.RemoveAllSignatures();
             Assert.False(new DigitalSignatureManager(root).IsSigned());
+            Assert.True(manager.Sign(DigitalSignatureManager.DigitalSignatureProcessor.Xml, new CompoundFileStreamReference("a"), certificate, null, false, IntPtr.Zero));
+            Assert.True(new StreamInfo(root, "\x0006DigitalSignature\\\x0006Version").Exists);
+
+            // A reference map emptied in memory is not read back from the stream.
+            ReferenceSignatureMap map = new ReferenceSignatureMap(root, "\x0006DigitalSignature\\RefSigMap", false);
+            map.Load();
+            Guid signed = new Guid(manager.Signatures[0].Identifier);
+            Assert.True(map.GetEnumerator(signed).MoveNext());
+            map.Remove(signed);
+            Assert.False(map.GetEnumerator(signed).MoveNext());
             root.Close();
             Install(certificate, false);
         }

@@ -2,7 +2,7 @@
  * Keeps, for each signature Guid, an ordered list of references to container parts, and saves or
  * loads that map as one binary stream at a fixed path under a storage root. Add and Remove set the
  * dirty flag, and Flush rewrites the whole stream when the map is dirty or the flush is forced.
- * GetEnumerator loads from storage only while the map is empty, and Load rebuilds the lists
+ * GetEnumerator loads from storage only while the map is empty and unchanged, and Load rebuilds the lists
  * through Add. The stream holds a header of two Int32s, the header size and the record count,
  * followed by one length-prefixed record per reference: the serialized reference, then the
  * signature Guid bytes.
@@ -82,10 +82,10 @@ namespace MS.Internal.CompoundFile
         internal IEnumerator GetEnumerator(Guid sigGuid)
         {
             // check if we need to load the data
-            if (refSigDictionary.Count == 0)
+            if (refSigDictionary.Count == 0 && !dirty)
             {
-                // An empty map is taken to mean not yet loaded, so while the map stays empty each
-                // call reads the stream again.
+                // An empty map that nothing has changed is taken to mean not yet loaded, so while
+                // it stays so each call reads the stream again; a map emptied by Remove is kept.
                 Load();
             }
 
@@ -109,7 +109,7 @@ namespace MS.Internal.CompoundFile
             if (si.Exists)
             {
                 // A read-only map opens the stream with read access only.
-                Stream stream = si.Open(FileMode.Open, (_readOnly ? FileAccess.Read : FileAccess.ReadWrite));
+                using Stream stream = si.Open(FileMode.Open, (_readOnly ? FileAccess.Read : FileAccess.ReadWrite));
                 BinaryReader reader = new BinaryReader(stream, System.Text.Encoding.Unicode);
 
                 // The first Int32 must equal the header size of two Int32s, as Flush writes it;

@@ -133,7 +133,7 @@ namespace MS.Internal.CompoundFile
             BinaryReader mapBinaryReader;
             if (mapStreamInfo.Exists)
             {
-                Stream mapStream = mapStreamInfo.Open(
+                using Stream mapStream = mapStreamInfo.Open(
                     FileMode.Open,
                     _readOnly ? FileAccess.Read : FileAccess.ReadWrite);
 

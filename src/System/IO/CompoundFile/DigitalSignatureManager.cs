@@ -799,6 +799,9 @@ namespace System.IO.CompoundFile
                 // is recorded in the reference map under the new Guid.
                 if (references2[i] == null)
                 {
+                    // The map entries made for this signature are taken back before the throw.
+                    _sigAssemblyMap.Remove(sigStreamGuid);
+                    _refSignaturemap.Remove(sigStreamGuid);
                     throw new ArgumentException(SR.Get(SRID.NullCompoundFileReference), "references");
                 }
                 _refSignaturemap.Add(sigStreamGuid, references2[i]);
@@ -940,7 +943,10 @@ namespace System.IO.CompoundFile
             DigitalSignature digitalSignature;
             DigitalSignature.VerifyResult result;
 
-            foreach (DictionaryEntry entry in _signatureDictionary)
+            // A copy is walked, so the handler may remove the signature it is told of.
+            DictionaryEntry[] entries = new DictionaryEntry[_signatureDictionary.Count];
+            _signatureDictionary.CopyTo(entries, 0);
+            foreach (DictionaryEntry entry in entries)
             {
                 digitalSignature = entry.Value as DigitalSignature;
 
@@ -1098,6 +1104,12 @@ namespace System.IO.CompoundFile
             {
                 // Recursively delete all digital signatures
                 sigStorageInfo.Delete(true);
+            }
+            // The version stream went with the storage, so the next signing creates it again.
+            if (_versionStream != null)
+            {
+                _versionStream.Close();
+                _versionStream = null;
             }
             // Disposes and forgets every loaded or handed-out signature and drops the cached
             // collection.

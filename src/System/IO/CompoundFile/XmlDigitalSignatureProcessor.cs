@@ -398,7 +398,7 @@ namespace System.IO.CompoundFile
             DateTimeFormatInfo dateTimeFormatInfoToParseIn = new DateTimeFormatInfo();
             dateTimeFormatInfoToParseIn.FullDateTimePattern = DateTimePattern;
 
-            return DateTime.ParseExact(s, "F", dateTimeFormatInfoToParseIn);
+            return DateTime.ParseExact(s, "F", dateTimeFormatInfoToParseIn, DateTimeStyles.AdjustToUniversal);
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace System.IO.CompoundFile
         #region Private Fields
 
         // xml dsig
-        private static readonly string MSDigSigNameSpace = " http://schemas.microsoft.com/2003/XmlDigSig";
+        private static readonly string MSDigSigNameSpace = "http://schemas.microsoft.com/2003/XmlDigSig";
 
         // Miscelaneous declarations
         private static readonly string SignaturePropertiesName = "SignatureProperties";

@@ -206,6 +206,12 @@ namespace System.IO.CompoundFile
 
                 _sigStreamInfo = null;
 
+                if (_signatureStream != null)
+                {
+                    _signatureStream.Close();
+                    _signatureStream = null;
+                }
+
                 if (_dataStream != null)
                 {
                     _dataStream.Close();
@@ -627,8 +633,9 @@ namespace System.IO.CompoundFile
             get
             {
                 CheckValid(false);
-                // Reports true and uses the collection itself as SyncRoot.
-                return true;
+                // Reports false, as the list is not guarded, and uses the collection itself as
+                // SyncRoot.
+                return false;
             }
         }
 
