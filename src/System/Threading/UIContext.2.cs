@@ -409,6 +409,7 @@ namespace System.Threading
 			if (context != null)
 			{
 				context.ContextDispatch = null;
+				context.PendingWorkChanged -= new EventHandler(OnPendingWorkChanged);
 			}
 		}
 
@@ -545,9 +546,10 @@ namespace System.Threading
 		private void OnPendingWorkChanged(object sender, EventArgs e)
 		{
 			// Forwards the sender and arguments unchanged.
-			if (PendingWorkChangedImplemented != null)
+			EventHandler handler = PendingWorkChangedImplemented;
+			if (handler != null)
 			{
-			    PendingWorkChangedImplemented(sender, e);
+			    handler(sender, e);
 			}			
 		}
 		

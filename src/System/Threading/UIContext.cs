@@ -1664,16 +1664,14 @@ namespace System.Threading
                     // If they fail - then catch the exception and fall through to dump out to the existing critical 
                     // exception handling code
                     _contextExceptionEventArgs.Initialize(e, false);
+                    // A final handler that throws leaves handled false, so e is rethrown below.
+                    _finalContextException(this, _contextExceptionEventArgs);
+                    handled = _contextExceptionEventArgs.Handled;
                 }
                 catch(Exception)
                 {
                 }
 #pragma warning restore 6500
-                
-                // Exceptions thrown by the final handler are not caught here and leave through
-                // WrappedDoWork's catch block in place of e.
-                _finalContextException(this, _contextExceptionEventArgs);
-                handled = _contextExceptionEventArgs.Handled;
             }
 
             // If we've still got an unhandled exception, we're not going to post a message back to inform us about a new exception,
