@@ -332,16 +332,16 @@ namespace CoreBase.Tests
             }
             root.Close();
 
-            // Writing past a partly filled last block leaves its unused tail reading as zeros.
+            // Writing past a partly filled last block leaves the gap reading as zeros.
             MemoryStream raw = new MemoryStream();
-            Stream gapped = new CompressionStream(raw, 1024, 16, 4, false);
-            gapped.Write(data, 0, 100);
+            Stream gapped = new CompressionStream(raw, 1024, 16, 1, false);
+            gapped.Write(data, 0, 1100);
             gapped.Position = 3000;
             gapped.Write(data, 0, 10);
             byte[] gap = new byte[3010];
             gapped.Position = 0;
             Assert.Equal(3010, gapped.Read(gap, 0, gap.Length));
-            Assert.Equal(new byte[2900], new ArraySegment<byte>(gap, 100, 2900).ToArray());
+            Assert.Equal(new byte[1900], new ArraySegment<byte>(gap, 1100, 1900).ToArray());
 
             // A block that grows in front of stored data cut short is refused, not flushed forever.
             raw = new MemoryStream();

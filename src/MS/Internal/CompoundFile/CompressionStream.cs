@@ -417,6 +417,12 @@ namespace MS.Internal.CompoundFile
                     currentEntry = _blockManager.GetBlock(currentBlockNumber);
                 }
 
+                // Bytes skipped between the block's used end and the write are zeroed, because a
+                // reused cache entry's buffer may still hold another block's data.
+                if (start > currentEntry.UsedBytes)
+                {
+                    Array.Clear(currentEntry.Buffer, currentEntry.UsedBytes, start - currentEntry.UsedBytes);
+                }
                 Array.Copy(buffer, offset, currentEntry.Buffer, start, writeSize);
                 currentEntry.Dirty = true;
 
