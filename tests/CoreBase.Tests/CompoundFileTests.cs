@@ -343,7 +343,7 @@ namespace CoreBase.Tests
             Assert.Equal(3010, gapped.Read(gap, 0, gap.Length));
             Assert.Equal(new byte[1900], new ArraySegment<byte>(gap, 1100, 1900).ToArray());
 
-            // A block that grows in front of stored data cut short is refused, not flushed forever.
+            // A block that grows in front of stored data cut short is refused as a corrupt stream.
             raw = new MemoryStream();
             Stream cut = new CompressionStream(raw, 1024, 16, 4, false);
             cut.Write(data, 0, data.Length);
