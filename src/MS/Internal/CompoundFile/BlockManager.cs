@@ -418,7 +418,7 @@ namespace MS.Internal.CompoundFile
                         
             byte[] temp = new byte[System.Math.Min(bytesLeft, 4096)];
 
-            int amountToCopy  = (int)System.Math.Min((long)temp.Length, bytesLeft );
+            int amountToCopy  = (int)System.Math.Min(temp.Length, bytesLeft );
 
             // Moving toward the start copies front to back, so each chunk's destination lies
             // behind bytes not yet read.
@@ -434,10 +434,10 @@ namespace MS.Internal.CompoundFile
                             // Reading block was insufficient. Invalid Compound File format.
                             throw new System.IO.IOException(SR.Get(SRID.CorruptStream));
                     }
-                    _baseStream.Seek( back+(long)shift, System.IO.SeekOrigin.Begin );
+                    _baseStream.Seek( back+shift, System.IO.SeekOrigin.Begin );
                     _baseStream.Write( temp, 0, actual );
                     bytesLeft -= actual;
-                    amountToCopy = (int)System.Math.Min((long)temp.Length, bytesLeft );
+                    amountToCopy = (int)System.Math.Min(temp.Length, bytesLeft );
                     back += actual;
                 }
                 
@@ -459,7 +459,7 @@ namespace MS.Internal.CompoundFile
                     _baseStream.Seek( startPos + shift, System.IO.SeekOrigin.Begin );
                     _baseStream.Write( temp, 0, forward );
                     bytesLeft -= forward;
-                    amountToCopy = (int)System.Math.Min((long)temp.Length, bytesLeft );
+                    amountToCopy = (int)System.Math.Min(temp.Length, bytesLeft );
                     startPos -= amountToCopy;
                 }
             }

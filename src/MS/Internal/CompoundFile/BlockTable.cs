@@ -183,7 +183,7 @@ namespace MS.Internal.CompoundFile
         internal long NativeEndOfDataPos
         {
             // ShiftStream moves data up to this point, and the postfix segment is written here.
-            get { return DataOffset + (long) XFormedDataSize;}
+            get { return DataOffset + XFormedDataSize;}
         }
 
 
@@ -310,9 +310,7 @@ namespace MS.Internal.CompoundFile
             if( blockCount > 0 && me.UsingPrefixTable ) {
                 s.Seek( startPrefixTable, System.IO.SeekOrigin.Begin);
 
-                int usedEntries;
-
-                me.ReadBlockTableSegment( reader, out me._prefixTableEntries, out usedEntries, out postTableOffset );
+                me.ReadBlockTableSegment( reader, out me._prefixTableEntries, out _, out postTableOffset );
             }
 
             // Recomputed with the loaded entry count, so DataOffset matches the layout in the
@@ -329,11 +327,8 @@ namespace MS.Internal.CompoundFile
                     throw new SerializationException(SR.Get(SRID.CannotDeserializeCompressedStream));
                 s.Seek( postTableOffset, System.IO.SeekOrigin.Begin);
 
-                int ignored;
-                int ignored1;
-                long ignored2;
                 // The postfix segment's next-offset is read but not followed.
-                me.ReadBlockTableSegment( reader, out ignored, out ignored1, out ignored2 );
+                me.ReadBlockTableSegment( reader, out _, out _, out _ );
             }
 
             return me;

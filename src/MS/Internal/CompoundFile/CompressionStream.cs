@@ -191,7 +191,7 @@ namespace MS.Internal.CompoundFile
             switch (origin)
             {
                 case SeekOrigin.Begin:
-                    pos = (long)offset;
+                    pos = offset;
                     break;
                 case SeekOrigin.Current:
                     pos = _position + offset;
@@ -232,7 +232,7 @@ namespace MS.Internal.CompoundFile
             }
 
             Read(_byteBuf, /*offset*/0, /*count*/1);
-            return (int)_byteBuf[0];
+            return _byteBuf[0];
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace MS.Internal.CompoundFile
             int retval = 0;
             // Clamps the request to the bytes that remain: with Length 10000, Position 9000 and
             // count 4096, it reads 1000.
-            count = (int)Math.Min((long)count, (Length - Position));
+            count = (int)Math.Min(count, (Length - Position));
 
             while (retval < count)
             {

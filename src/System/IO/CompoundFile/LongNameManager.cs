@@ -279,11 +279,7 @@ namespace System.IO.CompoundFile
         /// </summary>
         internal static string NormalizeNameString(string originalName)
         {
-            string lowerCasedNameString = null;
-
-            lowerCasedNameString = (string)originalName.ToLower(CultureInfo.InvariantCulture);
-
-            return lowerCasedNameString;
+            return originalName.ToLower(CultureInfo.InvariantCulture);
         }
 
         //  Choose external or internal depending on length comparison if not both equal

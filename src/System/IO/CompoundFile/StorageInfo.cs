@@ -126,7 +126,7 @@ namespace System.IO.CompoundFile
                 {
                     continue;
                 }
-                children.Add(element[0].type == Native.STGTY_STORAGE ? (object)new StorageInfo(this, name) : new StreamInfo(this, name));
+                children.Add(element[0].type == Native.STGTY_STORAGE ? new StorageInfo(this, name) : new StreamInfo(this, name));
             }
             return children.GetEnumerator();
         }

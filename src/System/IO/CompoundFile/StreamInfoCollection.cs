@@ -131,7 +131,7 @@ namespace System.IO.CompoundFile
 				if (value == null)
 					_streamInfoPathList[index] = value;
 				else
-					_streamInfoPathList[index] = ((StreamInfo)value).FullName;
+					_streamInfoPathList[index] = value.FullName;
 			}
 
 		}
