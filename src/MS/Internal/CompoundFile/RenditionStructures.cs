@@ -47,7 +47,7 @@ namespace MS.Internal.CompoundFile
             int renditionCount;
             BinaryReader br = new BinaryReader(stream, System.Text.Encoding.Unicode);
 
-            FormatVersion fv = FormatVersion.Read(stream);
+            FormatVersion.Read(stream);
 
             // The length counts its own four bytes, the count field and every entry, but not the
             // format-version header read above; for an empty list it is 8, and 8 - 4 - 4 leaves 0.
@@ -309,7 +309,7 @@ namespace MS.Internal.CompoundFile
                 if (_returnedCollection == null)
                 {
                     _returnedCollection = 
-                        new CompoundFileReferenceCollection((ICollection) referenceList, true);
+                        new CompoundFileReferenceCollection(referenceList, true);
                 }
                 return _returnedCollection;
             }

@@ -260,7 +260,7 @@ namespace System.IO.CompoundFile
             return ContainerUtilities.Int64Size * 2;
         }
 
-#endregion Interal Methods        
+#endregion Internal Methods        
 
 #region Private Members/Classes
 

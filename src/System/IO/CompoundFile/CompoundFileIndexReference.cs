@@ -221,7 +221,7 @@ namespace System.IO.CompoundFile
             return ContainerUtilities.Int32Size;
         }
 
-#endregion Interal Methods        
+#endregion Internal Methods        
 
 #region Private Members/Classes
 

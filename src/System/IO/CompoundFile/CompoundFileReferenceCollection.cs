@@ -198,7 +198,7 @@ namespace System.IO.CompoundFile
             {
                 CheckValid(false);
                 // ArrayList throws ArgumentOutOfRangeException for an index outside 0 to Count-1.
-                return _references[(int) index];
+                return _references[index];
             }
 
             set
@@ -210,7 +210,7 @@ namespace System.IO.CompoundFile
                 {
                     throw new System.ArrayTypeMismatchException(SR.Get(SRID.CFRExpected));
                 }
-                _references[(int) index] = value;
+                _references[index] = value;
             }
         }
 
@@ -369,7 +369,7 @@ namespace System.IO.CompoundFile
         {
             CheckValid(false);
             // ArrayList.CopyTo throws if the target array has too little room from index onward.
-            _references.CopyTo(array, (int) index);
+            _references.CopyTo(array, index);
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace System.IO.CompoundFile
         {
             CheckValid(false);
             // Typed overload; null entries in the list are copied into the array as null.
-            _references.CopyTo(array, (int) index);
+            _references.CopyTo(array, index);
         }
 
         #endregion

@@ -61,15 +61,15 @@ public class RenditionInfo {
     
     public string GetStartStreamPath()
     {
-        CompoundFileReference crf;
+        CompoundFileReference cfr;
          
-        crf = info.PathToFirstStream;
+        cfr = info.PathToFirstStream;
         // Returns String.Empty rather than null when no start stream has been set, so callers can
         // test Length without a null check.
-        if (crf == null)
+        if (cfr == null)
             return (String.Empty);
         else
-            return(crf.FullName);
+            return(cfr.FullName);
     }
     
     public void AddStartStream(StreamInfo startStream)
@@ -142,7 +142,7 @@ public class RenditionInfo {
     public void RemoveReference(CompoundFileReference cfr)
     {
        if (cfr == null)
-           throw new ArgumentNullException("crf");
+           throw new ArgumentNullException("cfr");
        info.RemoveReference(cfr);
     }
 

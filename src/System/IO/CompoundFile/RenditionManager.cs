@@ -117,7 +117,7 @@ namespace System.IO.CompoundFile
 
             // The root is used as a StorageInfo, so the list stream is looked up directly under
             // it.
-            StreamInfo rendStream = new StreamInfo((StorageInfo)root, RLStreamPath);
+            StreamInfo rendStream = new StreamInfo(root, RLStreamPath);
             
             //
             // Rendition List is not initialized, if rendition list does not exists within the root. 
