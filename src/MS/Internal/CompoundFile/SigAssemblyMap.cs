@@ -231,12 +231,12 @@ namespace MS.Internal.CompoundFile
                 BinaryWriter mapBinaryWriter = new BinaryWriter(mapStream, Encoding.Unicode);
 
                 // Defaults of v1.0
-                mapBinaryWriter.Write((int)ContainerUtilities.Int32Size * 2);
+                mapBinaryWriter.Write(ContainerUtilities.Int32Size * 2);
 
                 if (entries == null)
                 {
                     // When Load has never run, an empty map is written with a count of 0.
-                    mapBinaryWriter.Write((int)0);
+                    mapBinaryWriter.Write(0);
                 }
                 else
                 {
@@ -247,7 +247,7 @@ namespace MS.Internal.CompoundFile
                         // and the value the helper returns for the name, matching the subtractions
                         // in Load.
                         int validBytes = DigitalSignatureManager.GuidSize + (ContainerUtilities.Int32Size * 2) + ContainerUtilities.WriteByteLengthPrefixedDWordPaddedUnicodeString(null, samEntry.ProcessorName);
-                        mapBinaryWriter.Write((int)validBytes);
+                        mapBinaryWriter.Write(validBytes);
                         mapBinaryWriter.Write(samEntry.SigGuid.ToByteArray());
                         mapBinaryWriter.Write((int)samEntry.ProcessorType);
                         ContainerUtilities.WriteByteLengthPrefixedDWordPaddedUnicodeString(mapBinaryWriter, samEntry.ProcessorName);

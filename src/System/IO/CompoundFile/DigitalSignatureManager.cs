@@ -212,7 +212,7 @@ namespace System.IO.CompoundFile
                 _returnedSignatures = null;
                 _returnedCollection = null;
                 _sigAssemblyMap = null;
-                _refSignaturemap = null;
+                _refSignatureMap = null;
                 // Cleared last. From this point CheckDisposed fails for every public call.
                 _baseContainer = null;
                 _containerFormatVersion = null;
@@ -302,10 +302,10 @@ namespace System.IO.CompoundFile
             if (_sigAssemblyMap == null)
             {
                 _sigAssemblyMap = new SigAssemblyMap(_baseContainer, SigAssemblyMapStreamPath, _readOnly);
-                _refSignaturemap = new ReferenceSignatureMap(_baseContainer, RefSigMapStreamPath, _readOnly);
+                _refSignatureMap = new ReferenceSignatureMap(_baseContainer, RefSigMapStreamPath, _readOnly);
 
                 _sigAssemblyMap.Load();
-                _refSignaturemap.Load();
+                _refSignatureMap.Load();
             }
         }
 
@@ -352,7 +352,7 @@ namespace System.IO.CompoundFile
                                 throw new SerializationException(SR.Get(SRID.DigitalSignatureInformationCorrupt));
                             }
 
-                            IEnumerator refMapEnumeration = _refSignaturemap.GetEnumerator(samEntry.SigGuid);
+                            IEnumerator refMapEnumeration = _refSignatureMap.GetEnumerator(samEntry.SigGuid);
 
                             // A fresh writable collection, filled with the references in the order
                             // the reference map enumerates them for this Guid.
@@ -477,7 +477,7 @@ namespace System.IO.CompoundFile
             string name;
             // Returns the processor, or null if it could not be created; the assembly-name output
             // is discarded.
-            return LoadSignatureProcessor(type, out name); // nake sure we can load the signature processor
+            return LoadSignatureProcessor(type, out name); // make sure we can load the signature processor
         }
 
         /// <summary>
@@ -717,7 +717,7 @@ namespace System.IO.CompoundFile
             // Make a copy and release the icfr references to allow StorageRoot to be collected once the user has
             //  finished with the collection
             // If previous signatures need to be included, iterate through the storage and add those
-            CompoundFileReferenceCollection references2 = new CompoundFileReferenceCollection((ICollection)references);
+            CompoundFileReferenceCollection references2 = new CompoundFileReferenceCollection(references);
             references = null;
 
             if (signAllExistingSignatures == true)
@@ -801,10 +801,10 @@ namespace System.IO.CompoundFile
                 {
                     // The map entries made for this signature are taken back before the throw.
                     _sigAssemblyMap.Remove(sigStreamGuid);
-                    _refSignaturemap.Remove(sigStreamGuid);
+                    _refSignatureMap.Remove(sigStreamGuid);
                     throw new ArgumentException(SR.Get(SRID.NullCompoundFileReference), "references");
                 }
-                _refSignaturemap.Add(sigStreamGuid, references2[i]);
+                _refSignatureMap.Add(sigStreamGuid, references2[i]);
             }
 
             // Create the signature data which is going to be written to stream
@@ -859,14 +859,14 @@ namespace System.IO.CompoundFile
 
                     // The Guid's references leave only the in-memory reference map; the flush
                     // after the finally block writes that change out.
-                    _refSignaturemap.Remove(sigStreamGuid);
+                    _refSignatureMap.Remove(sigStreamGuid);
                 }
                 // The reference stream is closed on every path, success or failure.
                 refStream.Close();
             }
 
             // Write out the signature reference map
-            _refSignaturemap.Flush(false);
+            _refSignatureMap.Flush(false);
 
             // Nothing is added on failure. On success, the new signature joins the dictionary only
             // if it is already loaded; otherwise EnsureSignatures finds it in the maps later.
@@ -1056,8 +1056,8 @@ namespace System.IO.CompoundFile
                 EnsureMapsAvailable();
                 // Both maps are rewritten with force true, so the removal reaches storage whether
                 // or not the map marked itself as changed.
-                _refSignaturemap.Remove(sigGuidLoc);
-                _refSignaturemap.Flush(true);
+                _refSignatureMap.Remove(sigGuidLoc);
+                _refSignatureMap.Flush(true);
 
                 // SigAssemblyMap drops the entry only if it is the last one and otherwise blanks
                 // its Guid, so the indexes that other signatures' references hold into the map
@@ -1118,7 +1118,7 @@ namespace System.IO.CompoundFile
             // The in-memory maps describe deleted streams, so they are set to null and
             // EnsureMapsAvailable builds fresh ones on next use.
             _sigAssemblyMap = null;
-            _refSignaturemap = null;
+            _refSignatureMap = null;
         }
         #endregion // API
 
@@ -1171,7 +1171,7 @@ namespace System.IO.CompoundFile
         private SigAssemblyMap _sigAssemblyMap;
 
         // Mapping from Signatures to Subparts
-        private ReferenceSignatureMap _refSignaturemap;
+        private ReferenceSignatureMap _refSignatureMap;
 
         // Container format version
         private static readonly System.IO.CompoundFile.VersionTuple _versionTuple = new VersionTuple(1, 0);

@@ -264,7 +264,7 @@ namespace System.IO.CompoundFile
 				_serializationStringWriter.GetStringBuilder().Length = 0;
 			}
 
-			XmlTextWriter xmlTextWriter = new XmlTextWriterWithoutProcessingIntructions(_serializationStringWriter);
+			XmlTextWriter xmlTextWriter = new XmlTextWriterWithoutProcessingInstructions(_serializationStringWriter);
 			_xmlSerializer.Serialize(xmlTextWriter, _streamInfoPathList);
 			xmlTextWriter.Flush();
 
@@ -321,9 +321,9 @@ namespace System.IO.CompoundFile
 
 		#region helper class
 
-		private class XmlTextWriterWithoutProcessingIntructions : XmlTextWriter
+		private class XmlTextWriterWithoutProcessingInstructions : XmlTextWriter
 		{
-			internal XmlTextWriterWithoutProcessingIntructions(TextWriter textWriter)
+			internal XmlTextWriterWithoutProcessingInstructions(TextWriter textWriter)
 				: base(textWriter)
 			{ }
 

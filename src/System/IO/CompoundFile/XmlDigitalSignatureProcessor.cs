@@ -211,7 +211,7 @@ namespace System.IO.CompoundFile
             XmlNodeList referenceNodes = settingsXmlDoc.GetElementsByTagName("Reference");
             IEnumerator enumerator = referenceNodes.GetEnumerator();
 
-            XmlElement dataStreamReferenceElememnt = null;
+            XmlElement dataStreamReferenceElement = null;
 
             while (enumerator.MoveNext())
             {
@@ -220,7 +220,7 @@ namespace System.IO.CompoundFile
                 XmlAttributeCollection attributes = current.Attributes;
                 if (attributes["URI"].Value == SignatureStreamURI)
                 {
-                    dataStreamReferenceElememnt = (XmlElement)current.CloneNode(true);
+                    dataStreamReferenceElement = (XmlElement)current.CloneNode(true);
 
                     // after getting a copy of the node we must remove it from the 
                     // xml, since the digest/signature validation would break if we don't.
@@ -235,7 +235,7 @@ namespace System.IO.CompoundFile
             // create a new reference for the data we just removed from the signature
             Reference signatureStreamReference = new Reference(dataStreamToVerify);
             // this loads the original reference we saved from the signature
-            signatureStreamReference.LoadXml(dataStreamReferenceElememnt); 
+            signatureStreamReference.LoadXml(dataStreamReferenceElement); 
 
             // tell the container line how it is supposed to find the data
             signatureStreamReference.Uri = SignatureStreamURI;
