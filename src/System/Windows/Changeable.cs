@@ -167,7 +167,7 @@ namespace System.Windows
                 // so the object is changeable.
                 bool isChangeable = (_state & InternalState.ChangeableUseChangeableReference) != InternalState.Unchangeable;
 
-                VerifyContext(); // Fine to do this after we check the flags.  if you are unchageable you are still off limits
+                VerifyContext(); // Fine to do this after we check the flags.  if you are unchangeable you are still off limits
                                  // to the wrong thread
                 return isChangeable;
             }
@@ -1084,7 +1084,7 @@ namespace System.Windows
             {
                 // Bit 0x04 decides whether the shared field holds handlers or a cached frozen
                 // clone.
-                return ((_state & InternalState.StorageIsForHandlers) != (InternalState)0);
+                return ((_state & InternalState.StorageIsForHandlers) != 0);
             }
         }
 
@@ -1094,7 +1094,7 @@ namespace System.Windows
             {
                 // Bit 0x08 clear means singleton mode, which is also the state of an object with
                 // no handlers.
-                return ((_state & InternalState.HandlerIsDictionary) == (InternalState)0);
+                return ((_state & InternalState.HandlerIsDictionary) == 0);
             }
         }
 

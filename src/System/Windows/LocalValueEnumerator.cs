@@ -147,10 +147,9 @@ namespace System.Windows
         {
             get 
             { 
-                DependencyProperty dp;
                 // Index -1 asks GetExternalLocal for its count, which comes back as a boxed int
                 // and is unboxed here. With 2 map entries and 3 external values, Count is 5.
-                return (_localStore.Map.Count + (int) GetExternalLocal(-1, out dp)); 
+                return (_localStore.Map.Count + (int) GetExternalLocal(-1, out _)); 
             }
         }
         #endregion Private Properties

@@ -13,8 +13,7 @@ namespace System.Windows
     public class PropertyMetadata
     {
         /// <summary>
-        /// Distinct bit flags for _modified, one per setting. The setters pass the same values as
-        /// literals, from 1 through 0x40.
+        /// Distinct bit flags for _modified, one per setting, passed by the setters.
         /// </summary>
         private const int DefaultValueID = 1;
         private const int PropertyInvalidatedCallbackID = 2;
@@ -152,7 +151,7 @@ namespace System.Windows
                     value = ChangeableHelper.UseChangeable(changeable, null, System.Windows.ChangeableUsageOverride.ForceUnchangeable);
                 }
                 this._defaultValue = value;
-                this.SetModified(1);
+                this.SetModified(DefaultValueID);
             }
         }
 
@@ -169,7 +168,7 @@ namespace System.Windows
                     throw new InvalidOperationException(SR.Get(SRID.TypeMetadataCannotChangeAfterUse));
                 }
                 this._propertyInvalidatedCallback = value;
-                this.SetModified(2);
+                this.SetModified(PropertyInvalidatedCallbackID);
             }
         }
 
@@ -186,7 +185,7 @@ namespace System.Windows
                     throw new InvalidOperationException(SR.Get(SRID.TypeMetadataCannotChangeAfterUse));
                 }
                 this._getValueOverride = value;
-                this.SetModified(4);
+                this.SetModified(GetValueOverrideID);
             }
         }
 
@@ -203,7 +202,7 @@ namespace System.Windows
                     throw new InvalidOperationException(SR.Get(SRID.TypeMetadataCannotChangeAfterUse));
                 }
                 this._setValueOverride = value;
-                this.SetModified(8);
+                this.SetModified(SetValueOverrideID);
             }
         }
 
@@ -220,7 +219,7 @@ namespace System.Windows
                     throw new InvalidOperationException(SR.Get(SRID.TypeMetadataCannotChangeAfterUse));
                 }
                 this._readLocalValueOverride = value;
-                this.SetModified(0x10);
+                this.SetModified(ReadLocalValueOverrideID);
             }
         }
 
@@ -237,7 +236,7 @@ namespace System.Windows
                     throw new InvalidOperationException(SR.Get(SRID.TypeMetadataCannotChangeAfterUse));
                 }
                 this._writeLocalValueOverride = value;
-                this.SetModified(0x20);
+                this.SetModified(WriteLocalValueOverrideID);
             }
         }
 
@@ -258,7 +257,7 @@ namespace System.Windows
                     throw new InvalidOperationException(SR.Get(SRID.TypeMetadataCannotChangeAfterUse));
                 }
                 this._readOnly = value;
-                this.SetModified(0x40);
+                this.SetModified(ReadOnlyID);
             }
         }
 
@@ -280,7 +279,7 @@ namespace System.Windows
             {
                 throw new InvalidOperationException(SR.Get(SRID.TypeMetadataCannotChangeAfterUse));
             }
-            if (!this.IsModified(1))
+            if (!this.IsModified(DefaultValueID))
             {
                 this._defaultValue = baseMetadata.DefaultValue;
             }
@@ -346,7 +345,7 @@ namespace System.Windows
         {
             get
             {
-                return this.IsModified(1);
+                return this.IsModified(DefaultValueID);
             }
         }
 
