@@ -71,7 +71,7 @@ namespace System.Windows
             {
                 // The culture is passed on as the format provider, and any exception from
                 // Point.Parse on badly formed text reaches the caller unchanged.
-                return Point.Parse( (string)value, (IFormatProvider)cultureInfo );
+                return Point.Parse( (string)value, cultureInfo );
             }
 
             // Input that is not a string goes to the base converter, which throws
@@ -117,7 +117,7 @@ namespace System.Windows
                 Point p = (Point)value;
                 // Formats with the given culture as provider, the same culture ConvertFrom hands
                 // to Parse.
-                return p.ToString((IFormatProvider)cultureInfo);
+                return p.ToString(cultureInfo);
             }
 
             // Any other target falls to the base ConvertTo.

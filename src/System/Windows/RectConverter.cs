@@ -73,7 +73,7 @@ namespace System.Windows
             {
                 // The culture travels to Rect.Parse as its format provider, and any exception
                 // Parse raises on bad text propagates from here.
-                return Rect.Parse( (string)value, (IFormatProvider)cultureInfo );
+                return Rect.Parse( (string)value, cultureInfo );
             }
 
             // Values of other types are passed to the base ConvertFrom, which throws
@@ -121,7 +121,7 @@ namespace System.Windows
                 Rect rectangle = (Rect)value;
                 // Uses the given culture as format provider, matching the provider ConvertFrom
                 // gives to Parse.
-                return rectangle.ToString((IFormatProvider)cultureInfo);
+                return rectangle.ToString(cultureInfo);
             }
 
             // Targets other than InstanceDescriptor and string go to the base ConvertTo.

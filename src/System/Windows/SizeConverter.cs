@@ -70,7 +70,7 @@ namespace System.Windows
             {
                 // Size.Parse receives the culture as its format provider, and its exceptions for
                 // text it cannot read pass through to the caller.
-                return Size.Parse( (string)value, (IFormatProvider)cultureInfo );
+                return Size.Parse( (string)value, cultureInfo );
             }
 
             // Any other input type goes to the base ConvertFrom, which throws
@@ -115,7 +115,7 @@ namespace System.Windows
             {
                 Size size = (Size)value;
                 // Formats under the given culture, the same provider ConvertFrom passes to Parse.
-                return size.ToString((IFormatProvider)cultureInfo);
+                return size.ToString(cultureInfo);
             }
 
             // Other targets are handed to the base ConvertTo.

@@ -70,7 +70,7 @@ namespace System.Windows
             {
                 // The culture is the format provider for Vector.Parse, and errors Parse raises on
                 // malformed text come straight through.
-                return Vector.Parse( (string)value, (IFormatProvider)cultureInfo );
+                return Vector.Parse( (string)value, cultureInfo );
             }
 
             // Non-string values are passed to the base ConvertFrom, which throws
@@ -115,7 +115,7 @@ namespace System.Windows
             {
                 Vector v = (Vector)value;
                 // Uses the given culture as provider, the same one ConvertFrom passes to Parse.
-                return v.ToString((IFormatProvider)cultureInfo);
+                return v.ToString(cultureInfo);
             }
 
             // Targets other than InstanceDescriptor and string go to the base ConvertTo.
