@@ -153,7 +153,7 @@ namespace System.Threading
 			// counts; 2 seconds (20,000,000 ticks) at 1,000,000 counts per second gives 2,000,000
 			// counts. Computing in double keeps the ticks-times-frequency product from overflowing
 			// a long.
-			long counter = (long)(((double)span.Ticks  * (double) _performanceCounterFrequency) / 10000000.0);
+			long counter = (long)(((double)span.Ticks * _performanceCounterFrequency) / 10000000.0);
 
 			_performanceCounterTarget = _originCounter + counter;
 		}
@@ -163,7 +163,7 @@ namespace System.Threading
 		/// </summary>
 		public UITime(TimeSpan span)
 		{
-			long counter = (long)(((double)span.Ticks  * (double) _performanceCounterFrequency) / 10000000.0);
+			long counter = (long)(((double)span.Ticks * _performanceCounterFrequency) / 10000000.0);
 			long counterNow = 0;
 			
 			// The span is added to the counter read at construction, so the absolute time is fixed
