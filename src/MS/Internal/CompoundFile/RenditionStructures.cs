@@ -378,18 +378,18 @@ namespace MS.Internal.CompoundFile
             remainingLen -= byteReadLength;
 
             // Start stream must be a Stream reference type, not a collection type.
-            CompoundFileReference stream1 = CompoundFileReference.LoadSingleReference(stream, out byteReadLength);
+            CompoundFileReference startStreamReference = CompoundFileReference.LoadSingleReference(stream, out byteReadLength);
             remainingLen -= byteReadLength;
 
             // A collection reference is refused here; only a single stream reference can name the
             // first stream.
-            if (stream1 as CompoundFileStreamReference == null)
+            if (startStreamReference as CompoundFileStreamReference == null)
             {
                 throw new SerializationException(
                     SR.Get(SRID.UnknownStartStreamFormat));
             }
 
-            re.startStream = (CompoundFileStreamReference) stream1;
+            re.startStream = (CompoundFileStreamReference) startStreamReference;
                 
             // next is list of CompundFileReferences, one for each grant.
 

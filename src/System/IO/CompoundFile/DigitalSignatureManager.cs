@@ -717,7 +717,7 @@ namespace System.IO.CompoundFile
             // Make a copy and release the icfr references to allow StorageRoot to be collected once the user has
             //  finished with the collection
             // If previous signatures need to be included, iterate through the storage and add those
-            CompoundFileReferenceCollection references2 = new CompoundFileReferenceCollection(references);
+            CompoundFileReferenceCollection referencesCopy = new CompoundFileReferenceCollection(references);
             references = null;
 
             if (signAllExistingSignatures == true)
@@ -750,13 +750,13 @@ namespace System.IO.CompoundFile
                         StreamInfo si = (StreamInfo)entry.Value;
                         // Each existing signature stream becomes a reference by storage path and
                         // name, so the new signature covers the earlier ones.
-                        references2.Add(new CompoundFileStreamReference(sigStorage.FullName, si.Name));
+                        referencesCopy.Add(new CompoundFileStreamReference(sigStorage.FullName, si.Name));
                     }
                 }
             }
 
             // Make sure that the reference collection isn't empty
-            if (references2.Count == 0)
+            if (referencesCopy.Count == 0)
             {
                 // Checked only after existing signatures are added. With signAllExistingSignatures
                 // true and, say, two stored signature streams, an empty caller collection still
@@ -790,25 +790,25 @@ namespace System.IO.CompoundFile
             // into the map stream, so the signature also covers its own map entry, processor name
             // included.
             CompoundFileReference sigReference = new CompoundFileIndexReference(SigAssemblyMapStreamPath, refEntry);
-            references2.Add(sigReference);
+            referencesCopy.Add(sigReference);
 
             // Now put it into the section map
-            for (int i = 0; i < references2.Count; i++)
+            for (int i = 0; i < referencesCopy.Count; i++)
             {
                 // Nulls, which the collection types accept, are rejected here while each reference
                 // is recorded in the reference map under the new Guid.
-                if (references2[i] == null)
+                if (referencesCopy[i] == null)
                 {
                     // The map entries made for this signature are taken back before the throw.
                     _sigAssemblyMap.Remove(sigStreamGuid);
                     _refSignatureMap.Remove(sigStreamGuid);
                     throw new ArgumentException(SR.Get(SRID.NullCompoundFileReference), "references");
                 }
-                _refSignatureMap.Add(sigStreamGuid, references2[i]);
+                _refSignatureMap.Add(sigStreamGuid, referencesCopy[i]);
             }
 
             // Create the signature data which is going to be written to stream
-            Stream refStream = new ReferenceStream(_baseContainer, references2);
+            Stream refStream = new ReferenceStream(_baseContainer, referencesCopy);
 
             // Create the signature stream
             StreamInfo sigStreamInfo = CreateSignatureStream(sigStreamName);
@@ -875,9 +875,9 @@ namespace System.IO.CompoundFile
                 // Add the signature to the collection in memory
                 if (_signatureDictionary != null)
                 {
-                    // The copy references2, not the caller's collection, becomes the signature's
+                    // referencesCopy, not the caller's collection, becomes the signature's
                     // reference list, including the added map-entry reference.
-                    DigitalSignature signedDoc = new DigitalSignature(_baseContainer, sigStreamInfo, references2, sigProcessor);
+                    DigitalSignature signedDoc = new DigitalSignature(_baseContainer, sigStreamInfo, referencesCopy, sigProcessor);
                     _signatureDictionary.Add(sigMapEntry.SigGuid, signedDoc);
                 }
 

@@ -190,59 +190,59 @@ namespace System.IO.CompoundFile
       {
       // create a validating xml reader to validate the attributes of rel_list file
       // Open the schema file
-      XmlTextReader tr = new XmlTextReader(new StringReader(RLSchema));
+      XmlTextReader schemaReader = new XmlTextReader(new StringReader(RLSchema));
       // Create a schema collection, add the schema into schema collection
       // and then destory the XmlReader
-      XmlSchemaCollection sc = new XmlSchemaCollection();
-      sc.Add (null, tr);
-      tr.Close();
-      tr = null;
+      XmlSchemaCollection schemas = new XmlSchemaCollection();
+      schemas.Add (null, schemaReader);
+      schemaReader.Close();
+      schemaReader = null;
 
       // Open the XML text
-      XmlTextReader t = new XmlTextReader (new StringReader(data));
+      XmlTextReader textReader = new XmlTextReader (new StringReader(data));
       // Resolvers are cleared on both readers so that the XML cannot pull in external resources.
-      t.XmlResolver = null;
+      textReader.XmlResolver = null;
       // With whitespace nodes dropped, each Read lands on an element or end tag, which the
       // LocalName checks below depend on.
-      t.WhitespaceHandling = WhitespaceHandling.None;
-      XmlValidatingReader v = new XmlValidatingReader(t);
-      v.XmlResolver = null;
-      v.ValidationType = ValidationType.Schema;
-      v.Schemas.Add(sc);
+      textReader.WhitespaceHandling = WhitespaceHandling.None;
+      XmlValidatingReader reader = new XmlValidatingReader(textReader);
+      reader.XmlResolver = null;
+      reader.ValidationType = ValidationType.Schema;
+      reader.Schemas.Add(schemas);
 
 		// Save the caller object for callbacks and begin to validate the RenditionList
 		callbackObj = caller;
 		// The caller is stored just above, before any parsing, because DoFileTag calls back into
 		// it for every File element. This Read moves to the first node, which is expected to be
 		// the RenditionList element.
-		v.Read();
+		reader.Read();
 
-		if (v.HasAttributes == true)
+		if (reader.HasAttributes == true)
 		{
 			// Some operations for result/signature on RL element, we don't support
-			v.MoveToNextAttribute();
+			reader.MoveToNextAttribute();
 			throw new NotImplementedException(SR.Get(SRID.RenditionListActionsNYI));
 		}
 
 		// Jump to child node, eg. Rendition
-		v.Read();
+		reader.Read();
 
 		// The schema requires at least one Rendition, so one call is made before the test. Each
 		// DoRenditionTag leaves the reader just past its Rendition, on either the next Rendition
 		// or the list's end tag; the end tag ends the loop.
 		do
 		{
-			DoRenditionTag(v);
-		} while(v.LocalName == "Rendition");
+			DoRenditionTag(reader);
+		} while(reader.LocalName == "Rendition");
 
 		// Moves past the RenditionList end tag unless the reader has already reached the end of
 		// the input.
-		if(!v.EOF)
+		if(!reader.EOF)
       {
-			v.Read();
+			reader.Read();
       }
-		v.Close();
-		v = null;
+		reader.Close();
+		reader = null;
 
 		// Save the RL content into memory stream for the caller
 
@@ -254,7 +254,7 @@ namespace System.IO.CompoundFile
 		buffer.Position = 0;
 
 		// Pass to the caller to save the memory stream into the storage.
-		Type t2 = callbackObj.GetType();
+		Type callerType = callbackObj.GetType();
 		BindingFlags flag = BindingFlags.Public | 
 			BindingFlags.Instance |
 			BindingFlags.InvokeMethod;
@@ -263,7 +263,7 @@ namespace System.IO.CompoundFile
 		// The caller must have a public instance method named AddContainerStream that takes the
 		// stream path and the buffer. It is looked up by name at run time, so a missing or
 		// mismatched method fails only when this line runs.
-		t2.InvokeMember("AddContainerStream", 
+		callerType.InvokeMember("AddContainerStream", 
 			flag,
 			null,
 			callbackObj,
@@ -497,7 +497,7 @@ namespace System.IO.CompoundFile
 			throw new FormatException(SR.Get(SRID.SourcePathAttributeRequired));
 
 		// callback to get the streaminfo object.
-		Type t = callbackObj.GetType();
+		Type callerType = callbackObj.GetType();
 		BindingFlags flag = BindingFlags.Public | 
 							 BindingFlags.Instance |
 							 BindingFlags.InvokeMethod;
@@ -505,7 +505,7 @@ namespace System.IO.CompoundFile
 		// The caller must expose a public instance method named GetContainerStreamInfo that takes
 		// the relative path. Its result is cast directly, so any return type other than StreamInfo
 		// throws InvalidCastException.
-		StreamInfo si = (StreamInfo)t.InvokeMember("GetContainerStreamInfo", 
+		StreamInfo si = (StreamInfo)callerType.InvokeMember("GetContainerStreamInfo", 
                                                     flag,
                                                     null,
                                                     callbackObj,
