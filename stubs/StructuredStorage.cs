@@ -220,11 +220,10 @@ namespace MS.Internal.CompoundFile
                 if (load)
                 {
                     STATSTG statstg;
-                    long position;
                     int read;
                     stream.Stat(out statstg, 0);
                     byte[] data = new byte[statstg.cbSize];
-                    stream.Seek(0, (int)SeekOrigin.Begin, out position);
+                    stream.Seek(0, (int)SeekOrigin.Begin, out _);
                     stream.Read(data, data.Length, out read);
                     BinaryReader reader = new BinaryReader(new MemoryStream(data, 0, read));
                     for (int count = read == 0 ? 0 : reader.ReadInt32(); count > 0; count--)
@@ -263,11 +262,9 @@ namespace MS.Internal.CompoundFile
                     writer.Write(property.Key);
                     writer.Write(property.Value);
                 }
-                long position;
-                int written;
                 _stream.SetSize(0);
-                _stream.Seek(0, (int)SeekOrigin.Begin, out position);
-                _stream.Write(data.ToArray(), (int)data.Length, out written);
+                _stream.Seek(0, (int)SeekOrigin.Begin, out _);
+                _stream.Write(data.ToArray(), (int)data.Length, out _);
             }
         }
 

@@ -271,9 +271,8 @@ namespace System.IO.CompoundFile
                 throw new NotSupportedException(SR.Get(SRID.ReadNotSupported));
             }
             byte[] data = (offset == 0) ? buffer : new byte[count];
-            long position;
             int read;
-            IStream.Seek(_position, (int)SeekOrigin.Begin, out position);
+            IStream.Seek(_position, (int)SeekOrigin.Begin, out _);
             IStream.Read(data, count, out read);
             if (data != buffer)
             {
@@ -295,9 +294,8 @@ namespace System.IO.CompoundFile
                 data = new byte[count];
                 Array.Copy(buffer, offset, data, 0, count);
             }
-            long position;
             int written;
-            IStream.Seek(_position, (int)SeekOrigin.Begin, out position);
+            IStream.Seek(_position, (int)SeekOrigin.Begin, out _);
             IStream.Write(data, count, out written);
             _position += written;
         }
